@@ -18,6 +18,13 @@ public class MediaInfo
     /// <summary>field_order が tt/bb/tb/bt のいずれか</summary>
     public bool IsInterlaced => FieldOrder is "tt" or "bb" or "tb" or "bt";
 
+    /// <summary>v:0 の回転角 (0-359 度)。</summary>
+    public int Rotation { get; set; }
+    public bool HasRotation => Rotation != 0;
+
+    public bool HasTextSubtitles { get; set; }
+    public bool HasImageSubtitles { get; set; }
+
     public string AudioCodec { get; set; } = string.Empty;
     public int AudioBitrate { get; set; }
     public int SampleRate { get; set; }

@@ -57,22 +57,31 @@ public partial class MpcBeService : IDisposable
     /// mpc-be に filePath を起動引数で渡して開く。既に起動中でも新規プロセスを起動し、
     /// mpc-be の複数起動を許可する。
     /// MpcBePath が null の場合は ShellExecute フォールバック。
+    /// 起動できなかった場合（パス誤り、関連付けなし）は false。
     /// </summary>
-    public void OpenFile(string filePath)
+    public bool OpenFile(string filePath)
     {
-        if (!string.IsNullOrEmpty(MpcBePath))
+        try
         {
-            Process.Start(new ProcessStartInfo
+            if (!string.IsNullOrEmpty(MpcBePath))
             {
-                FileName = MpcBePath,
-                Arguments = $"\"{filePath}\"",
-                UseShellExecute = false
-            });
-            return;
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = MpcBePath,
+                    Arguments = $"\"{filePath}\"",
+                    UseShellExecute = false
+                });
+                return true;
+            }
+            // With no player path, the file opens in whatever application the shell associates with
+            // it.
+            Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true });
+            return true;
         }
-        // With no player path, the file opens in whatever application the shell associates with
-        // it.
-        Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true });
+        catch (System.ComponentModel.Win32Exception)
+        {
+            return false;
+        }
     }
 
     /// <summary>

@@ -5,11 +5,10 @@ using CommunityToolkit.Mvvm.Input;
 using VideoForge.Models;
 using VideoForge.Services;
 using Microsoft.Win32;
-using Lang = VideoForge.Localization.Loc;
 
 namespace VideoForge.ViewModels;
 
-public partial class ChapterViewModel : ObservableObject
+public partial class ChapterViewModel : ObservableObject, IProcessingTab
 {
     private readonly MainViewModel _main;
 
@@ -109,7 +108,7 @@ public partial class ChapterViewModel : ObservableObject
     private void PlayInPlayer()
     {
         if (InputFilePath != null)
-            _main.MpcBe.OpenFile(InputFilePath);
+            _main.PlayInPlayer(InputFilePath);
     }
 
     [RelayCommand]

@@ -10,7 +10,7 @@ namespace VideoForge.ViewModels;
 using System.Threading;
 using System.Threading.Tasks;
 
-public partial class DemuxViewModel : ObservableObject
+public partial class DemuxViewModel : ObservableObject, IProcessingTab
 {
     private readonly MainViewModel _main;
     private CancellationTokenSource? _cts;

@@ -9,7 +9,7 @@ namespace VideoForge.ViewModels;
 
 public partial class EncodeViewModel : ObservableObject, IProcessingTab
 {
-    public static readonly (string Key, string Label, string[] DecoderKeywords)[] Codecs =
+    public static readonly (string Id, string Label, string[] SourceCodecs)[] Codecs =
     [
         ("h264", "H.264", ["h264"]),
         ("hevc", "H.265 / HEVC", ["hevc", "h265"])
@@ -381,9 +381,9 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
             BitrateKbps, encoder, SelectedPreset,
             SelectedResolution, SelectedFrameRate,
             SelectedThreads ?? MaxThreads.ToString(),
-            NeedsPreset: encoder is not ("libx264" or "libx265"),
+            UseHwAccel: encoder is not ("libx264" or "libx265"),
             BuildAudioArgs(),
-            SourceCodec: MediaInfo.VideoCodec,
+            SourceVideoCodec: MediaInfo.VideoCodec,
             Deinterlace: Deinterlace);
 
         IsProcessing = true;

@@ -162,7 +162,7 @@ public partial class EncodeTab : UserControl
         cmbAudioCodec.Items.Add(new ComboBoxItem
         {
             Content = $"{reencodeOption.Label} (Re-encode)",
-            Tag = reencodeOption.Tag
+            Tag = reencodeOption.Encoder
         });
 
         cmbAudioCodec.SelectedIndex = 0;
