@@ -222,6 +222,20 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// The rotation check of the tabs that stream-copy video, made when Execute runs: the output's
+    /// extension follows the container that keeps the source's rotation, and the advice, if any, is
+    /// shown once. Returns the output path to write.
+    /// </summary>
+    public string ResolveRotationOutput(string outputPath, MediaInfo? sourceInfo, string? outputAudioCodec, bool keepsSubtitles)
+    {
+        var extension = FFmpegService.ResolveRotationExtension(Path.GetExtension(outputPath), sourceInfo, outputAudioCodec, keepsSubtitles);
+        var notice = Lang.RotationNotice(FFmpegService.AdviseRotationOutput(extension, sourceInfo, outputAudioCodec, keepsSubtitles));
+        if (notice != null)
+            MessageBox.Show(notice, "VideoForge", MessageBoxButton.OK, MessageBoxImage.Information);
+        return Path.ChangeExtension(outputPath, extension);
+    }
+
     private void SaveSettings()
     {
         // Both paths are written each time, so changing one keeps the other's current value.
