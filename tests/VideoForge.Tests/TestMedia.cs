@@ -20,7 +20,8 @@ public static class TestMedia
         while (!File.Exists(Path.Combine(root, "stubs", "ffmpeg")))
             root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("stubs/ffmpeg not found");
         Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "userdata"));
+        // GetFolderPath gives "" for a local application data folder that doesn't exist.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Dir, "userdata")).FullName);
     }
 
     /// <summary>Runs ffmpeg with the given input and codec arguments and returns the output's path.</summary>
