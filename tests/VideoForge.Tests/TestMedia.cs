@@ -45,7 +45,7 @@ public static class TestMedia
     public static string[] Streams(string path) =>
         Run("ffprobe", $"-v error -show_entries stream=codec_type,codec_name -of csv=p=0 \"{path}\"")
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(l => string.Join(':', l.Split(',').Reverse())).ToArray();
+            .Select(l => string.Join(':', l.Split(',', StringSplitOptions.RemoveEmptyEntries).Reverse())).ToArray();
 
     /// <summary>ffprobe's value of one entry (e.g. "format_tags=title") as plain text.</summary>
     public static string ProbeEntry(string path, string entries) =>
