@@ -55,7 +55,7 @@ namespace VideoForge.Views
                 VM.AudioFilePath = dlg.FileName;
         }
 
-        private void BtnOutputChange_Click(object sender, RoutedEventArgs e)
+        private void BtnOutputBrowse_Click(object sender, RoutedEventArgs e)
         {
             var dlg = new Microsoft.Win32.SaveFileDialog
             {
