@@ -1342,22 +1342,23 @@ public partial class FFmpegService
     public static double TimeToSeconds(string time)
     {
         // H:M:S, M:S or plain seconds are accepted, each part a double with no range check.
-        // "01:02:03.5" gives 3723.5, and "1:75" gives 135.
+        // "01:02:03.5" gives 3723.5, and "1:75" gives 135. A comma is refused, not read as a
+        // thousands separator ("00:00:05,500" would otherwise give 5500).
         var parts = time.Split(':');
         if (parts.Length == 3)
         {
-            if (double.TryParse(parts[0], CultureInfo.InvariantCulture, out double h) &&
-                double.TryParse(parts[1], CultureInfo.InvariantCulture, out double m) &&
-                double.TryParse(parts[2], CultureInfo.InvariantCulture, out double s))
+            if (double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double h) &&
+                double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double m) &&
+                double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double s))
                 return h * 3600 + m * 60 + s;
         }
         else if (parts.Length == 2)
         {
-            if (double.TryParse(parts[0], CultureInfo.InvariantCulture, out double m) &&
-                double.TryParse(parts[1], CultureInfo.InvariantCulture, out double s))
+            if (double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double m) &&
+                double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double s))
                 return m * 60 + s;
         }
-        else if (double.TryParse(time, CultureInfo.InvariantCulture, out double sec))
+        else if (double.TryParse(time, NumberStyles.Float, CultureInfo.InvariantCulture, out double sec))
         {
             return sec;
         }
@@ -1373,13 +1374,13 @@ public partial class FFmpegService
         if (string.IsNullOrWhiteSpace(time)) return false;
         var parts = time.Split(':');
         if (parts.Length == 3)
-            return double.TryParse(parts[0], CultureInfo.InvariantCulture, out _) &&
-                   double.TryParse(parts[1], CultureInfo.InvariantCulture, out _) &&
-                   double.TryParse(parts[2], CultureInfo.InvariantCulture, out _);
+            return double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out _) &&
+                   double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _) &&
+                   double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out _);
         if (parts.Length == 2)
-            return double.TryParse(parts[0], CultureInfo.InvariantCulture, out _) &&
-                   double.TryParse(parts[1], CultureInfo.InvariantCulture, out _);
-        return double.TryParse(time, CultureInfo.InvariantCulture, out _);
+            return double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out _) &&
+                   double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+        return double.TryParse(time, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
     }
 
     public static string GenerateOutputPath(string inputPath, string suffix, string? overrideExt = null)
