@@ -1006,20 +1006,41 @@ public partial class FFmpegService
         }
         logLine?.Invoke($"ffmpeg {args}");
 
-        var (exitCode, _, _) = await RunProcessAsync(_ffmpegPath, args, line =>
+        // The log file beside the output is optional: if it cannot be opened, the encode runs
+        // without it. AutoFlush keeps it current if the process is killed.
+        StreamWriter? fileLog = null;
+        try
         {
-            ReportTimeProgress(line, totalDurationSeconds, progress);
+            fileLog = new StreamWriter(outputPath + ".log", false, new UTF8Encoding(false)) { AutoFlush = true };
+            await fileLog.WriteLineAsync($"# {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
+            await fileLog.WriteLineAsync($"ffmpeg {args}");
+            await fileLog.WriteLineAsync();
+        }
+        catch { fileLog?.Dispose(); fileLog = null; }
 
-            if (line.Contains("frame=") || line.Contains("Stream") || line.Contains("Error") || line.Contains("error"))
-                logLine?.Invoke(line);
-        }, ct);
+        try
+        {
+            var (exitCode, _, _) = await RunProcessAsync(_ffmpegPath, args, line =>
+            {
+                ReportTimeProgress(line, totalDurationSeconds, progress);
 
-        // The exception carries only the exit code; the stderr lines were already passed to
-        // logLine.
-        if (exitCode != 0)
-            throw new InvalidOperationException(Lang.Get("FfmpegError", exitCode));
+                // Every line goes to the file; only frame, stream and error lines go to logLine.
+                fileLog?.WriteLine(line);
+                if (line.Contains("frame=") || line.Contains("Stream") || line.Contains("Error") || line.Contains("error"))
+                    logLine?.Invoke(line);
+            }, ct);
 
-        progress?.Report(100);
+            // The exception carries only the exit code; the details are in the .log file beside
+            // the output.
+            if (exitCode != 0)
+                throw new InvalidOperationException(Lang.Get("FfmpegError", exitCode));
+
+            progress?.Report(100);
+        }
+        finally
+        {
+            fileLog?.Dispose();
+        }
     }
 
     /// <summary>
