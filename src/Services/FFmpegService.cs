@@ -1115,9 +1115,8 @@ public partial class FFmpegService
             await File.WriteAllTextAsync(metaFile, sb.ToString(), new UTF8Encoding(false), ct);
 
             // Remux with new chapters
-            var args = $"-i \"{inputPath}\" -i \"{metaFile}\" -map_metadata 1 -map_chapters 1 -c copy -y \"{outputPath}\"";
-            // With no -map, ffmpeg's default stream selection decides what is copied.
-            // -map_metadata 1 takes the global tags from the metadata file.
+            // Every stream and the file's own tags are kept; only the chapters come from the metadata file.
+            var args = $"-i \"{inputPath}\" -i \"{metaFile}\" -map 0 -map_metadata 0 -map_chapters 1 -c copy -y \"{outputPath}\"";
             var (exitCode, stdErr, _) = await RunProcessAsync(_ffmpegPath, args, ct: ct);
 
             if (exitCode != 0)
@@ -1141,9 +1140,7 @@ public partial class FFmpegService
 
         try
         {
-            // Only video and audio are kept, so subtitle and data streams are dropped. Neither map
-            // is optional, so the input needs both.
-            var args = $"-i \"{inputPath}\" -map 0:v -map 0:a -map_chapters -1 -c copy -y \"{outputPath}\"";
+            var args = $"-i \"{inputPath}\" -map 0 -map_chapters -1 -c copy -y \"{outputPath}\"";
             var (exitCode, stdErr, _) = await RunProcessAsync(_ffmpegPath, args, ct: ct);
 
             if (exitCode != 0)

@@ -27,6 +27,10 @@ public static class Mp4ChapterWriter
         var (mdatStart, mdatSize, mdatHeaderSize, moovStart, moovData) = ParseTopLevel(fs);
         if (moovData == null || moovStart < 0)
             throw new InvalidOperationException("moov atom not found");
+        // The chapter payload goes where moov starts and is counted as the tail of mdat, so mdat
+        // must end exactly there (a fast-start file has moov first); refuse before writing.
+        if (mdatStart < 0 || mdatStart + mdatSize != moovStart)
+            throw new InvalidOperationException("moov atom must directly follow mdat");
 
         // 2. Parse moov sub-boxes
         var moovBoxes = ParseBoxes(moovData!, 8); // skip 'moov' + size
@@ -44,9 +48,12 @@ public static class Mp4ChapterWriter
         // 5. Build chapter samples
         //    Each sample: [2-byte len][UTF-8 title]
         var sampleEntries = new List<byte[]>();
-        // Chapter times are sorted here and again for the durations below. OrderBy is stable, so
-        // sample i and duration i always describe the same chapter.
-        foreach (var ch in chapters.OrderBy(c => c.Time))
+        // Samples are laid end to end from 0, so a first chapter later than 0 gets an untitled
+        // sample before it. Sample i and duration i describe sortedChapters[i].
+        var sortedChapters = chapters.OrderBy(c => c.Time).ToList();
+        if (sortedChapters.Count > 0 && sortedChapters[0].Time > TimeSpan.Zero)
+            sortedChapters.Insert(0, new Models.ChapterInfo());
+        foreach (var ch in sortedChapters)
         {
             var titleBytes = System.Text.Encoding.UTF8.GetBytes(ch.Name);
             var sample = new byte[2 + titleBytes.Length];
@@ -65,7 +72,6 @@ public static class Mp4ChapterWriter
         var chapterChunkOffset = moovStart;
 
         // Build durations list
-        var sortedChapters = chapters.OrderBy(c => c.Time).ToList();
         var sampleDurations = new List<long>();
         for (int i = 0; i < sortedChapters.Count; i++)
         {
@@ -80,10 +86,13 @@ public static class Mp4ChapterWriter
             sampleDurations.Add(sEnd - sStart);
         }
 
-        // 7. Build chapter trak box, reusing the existing text track if present
+        // 7. Build chapter trak box, reusing the existing text track if present. A new one takes
+        //    the next free track id (tkhd track_ID is at 20 in version 0, 28 in version 1).
+        var chapTrackId = moovBoxes.Where(b => b.Type == "trak").Select(b => ParseBoxes(b.Data, 8).First(t => t.Type == "tkhd").Data)
+            .Max(t => ReadBE32(t, t[8] == 0 ? 20 : 28)) + 1;
         var chapterTrakData = existingTextTrak != null
             ? BuildChapTrakFromExisting(existingTextTrak.Data, sampleEntries, sampleDurations, chapterChunkOffset)
-            : BuildNewChapTrak(timescale, durationTs, sampleEntries, sampleDurations, chapterChunkOffset);
+            : BuildNewChapTrak(chapTrackId, timescale, durationTs, sampleEntries, sampleDurations, chapterChunkOffset);
 
         // 8. Rebuild moov with trak replaced (or added)
         var newMoovChildren = new List<byte>();
@@ -93,9 +102,12 @@ public static class Mp4ChapterWriter
             // rebuilt moov holds exactly one text track.
             if (box.Type == "trak" && GetHandler(box.Data) == "text")
                 continue; // skip old text track, we add our own
-            // udta is dropped entirely, and everything else in it goes with it.
+            // udta keeps the file's tags; only a chpl chapter list inside it is dropped.
             if (box.Type == "udta")
-                continue; // might contain chapter udta, skip to be safe
+            {
+                newMoovChildren.AddRange(MakeBox("udta", ParseBoxes(box.Data, 8).Where(b => b.Type != "chpl").SelectMany(b => b.Data).ToArray()));
+                continue;
+            }
             if (box.Type != "trak")
             {
                 newMoovChildren.AddRange(box.Data);
@@ -109,9 +121,7 @@ public static class Mp4ChapterWriter
                 var handler = GetHandler(box.Data);
                 if (handler is "vide" or "soun")
                 {
-                    // The 3 must equal the trackId hard-coded in BuildNewChapTrak, or the
-                    // reference points at the wrong track.
-                    var modBox = EnsureTrefChap(box.Data, 3);
+                    var modBox = EnsureTrefChap(box.Data, chapTrackId);
                     newMoovChildren.AddRange(modBox);
                     continue;
                 }
@@ -249,15 +259,13 @@ public static class Mp4ChapterWriter
     }
 
     private static byte[] BuildNewChapTrak(
+        int trackId,
         int timescale,
         long durationTs,
         List<byte[]> sampleEntries,
         List<long> sampleDurations,
         long chapterChunkOffset)
     {
-        // The tref.chap entries written into the audio and video tracks point at this id.
-        var trackId = 3;
-
         // tkhd (version 0)
         var tkhdBody = new byte[80]; // after fullbox header
         WriteBE32(tkhdBody, 8, trackId);
