@@ -180,6 +180,7 @@ namespace VideoForge
                 ["GetPosition"] = "Get Position",
                 ["AutoDetect"] = "Auto-detect on pause",
                 ["MpcBeGroup"] = "MPC-BE",
+                ["MpcBeNotResponding"] = "MPC-BE not responding",
                 ["AddRangeGroup"] = "Add Range",
                 ["AddRange"] = "Add Range",
                 ["ExtractionRanges"] = "Extraction Ranges",

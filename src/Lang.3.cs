@@ -115,6 +115,7 @@ namespace VideoForge
                 ["GetPosition"] = "位置取得",
                 ["AutoDetect"] = "一時停止で自動検出",
                 ["MpcBeGroup"] = "MPC-BE",
+                ["MpcBeNotResponding"] = "MPC-BE が応答しません",
                 ["AddRangeGroup"] = "範囲追加",
                 ["AddRange"] = "範囲追加",
                 ["ExtractionRanges"] = "抽出範囲",

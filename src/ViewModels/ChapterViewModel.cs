@@ -101,7 +101,7 @@ public partial class ChapterViewModel : ObservableObject, IProcessingTab
             // A null position leaves the current time unchanged.
             if (pos != null) ChapterTime = pos;
         }
-        catch { StatusText = "MPC-BE not responding"; }
+        catch { StatusText = Lang.Get("MpcBeNotResponding"); }
     }
 
     [RelayCommand]
