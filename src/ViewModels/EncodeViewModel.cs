@@ -243,6 +243,9 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
         RecommendationText = Lang.Get("RecoPrefix") + " " + string.Join(" / ", parts);
     }
 
+    // The slider's ValueChanged runs before its binding writes BitrateKbps, so the name follows here.
+    partial void OnBitrateKbpsChanged(int value) => UpdateOutputPath();
+
     /// 依目前 bitrate 重組 output 檔名並更新。
     public void UpdateOutputPath()
     {

@@ -28,7 +28,8 @@ public partial class MergeViewModel : ObservableObject, IProcessingTab
         foreach (var file in files) Files.Add(file);
         _main.NotifyManualInputChange();
         if (string.IsNullOrEmpty(OutputFilePath) && Files.Count > 0)
-            OutputFilePath = FFmpegService.GenerateOutputPath(Files[0], "merged");
+            // Joined VOBs go to MKV: MergeAsync turns DVD LPCM into PCM, which a .vob can't carry.
+            OutputFilePath = FFmpegService.GenerateOutputPath(Files[0], "merged", FFmpegService.IsVobFile(Files[0]) ? ".mkv" : null);
     }
 
     [RelayCommand]
