@@ -63,13 +63,11 @@ public partial class MuxViewModel : ObservableObject, IProcessingTab
 
         try
         {
-            // The rotation check runs before ffmpeg starts. The output's audio is what MuxAsync
-            // makes of the audio file: AAC where it re-encodes, the file's own codec where it copies.
+            // The rotation check runs before ffmpeg starts. The output's audio codec counts only for
+            // .mkv/.webm, where MuxAsync copies the audio file's own codec.
             var videoInfo = await _main.FFmpeg.ProbeAsync(VideoFilePath, _cts.Token);
             var audioCodec = (await _main.FFmpeg.ProbeAsync(AudioFilePath, _cts.Token)).AudioCodec;
-            var ext = Path.GetExtension(OutputFilePath).ToLowerInvariant();
-            bool reencodes = ext == ".mp4" || (ext == FFmpegService.RotationSafeExtension && !FFmpegService.CanCopyAudioToMov(audioCodec));
-            OutputFilePath = _main.ResolveRotationOutput(OutputFilePath, videoInfo, reencodes ? "aac" : audioCodec, keepsSubtitles: false);
+            OutputFilePath = _main.ResolveRotationOutput(OutputFilePath, videoInfo, audioCodec, keepsSubtitles: false);
 
             var progress = new Progress<double>(p => { _main.ProgressValue = p; });
             await _main.FFmpeg.MuxAsync(VideoFilePath, AudioFilePath, OutputFilePath, progress, _cts.Token);
