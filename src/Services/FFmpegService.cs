@@ -452,18 +452,19 @@ public partial class FFmpegService
     {
         // Try progressively larger back-windows so a GOP longer than the window can still be found;
         // a miss in all windows falls back to 0.
+        double offset = await GetStartTimeAsync(filePath, ct);
         foreach (int windowSeconds in new[] { 20, 60, 180 })
         {
             double start = Math.Max(0, targetSeconds - windowSeconds);
-            var start2 = start.ToString("F3", CultureInfo.InvariantCulture);
+            var start2 = (start + offset).ToString("F3", CultureInfo.InvariantCulture);
             // The 1 ms pad keeps a keyframe that sits exactly on the target inside the interval,
             // even though both bounds are rounded to three decimals.
-            var end = (targetSeconds + 0.001).ToString("F3", CultureInfo.InvariantCulture);
+            var end = (targetSeconds + offset + 0.001).ToString("F3", CultureInfo.InvariantCulture);
             var args = $"-v quiet -select_streams v:0 -skip_frame nokey -show_entries frame=best_effort_timestamp_time " +
                        $"-of csv=p=0 -read_intervals {start2}%{end} \"{filePath}\"";
             var (_, _, stdout) = await RunProcessAsync(_ffprobePath, args, ct: ct);
 
-            var times = ParseKeyframeTimes(stdout);
+            var times = ParseKeyframeTimes(stdout, offset);
             // Last() relies on ffprobe listing frames in ascending time, so it picks the latest
             // keyframe at or before the target. For a target of 100 s, the windows are 80–100.001,
             // then 40–100.001, then 0–100.001 (clamped), after which the loop stops.
@@ -478,18 +479,19 @@ public partial class FFmpegService
 
     public async Task<double> FindKeyframeAfterAsync(string filePath, double targetSeconds, double duration, CancellationToken ct = default)
     {
+        double offset = await GetStartTimeAsync(filePath, ct);
         foreach (int windowSeconds in new[] { 20, 60, 180 })
         {
             double start = targetSeconds;
             double end = Math.Min(targetSeconds + windowSeconds, duration);
 
-            var start2 = start.ToString("F3", CultureInfo.InvariantCulture);
-            var end2 = end.ToString("F3", CultureInfo.InvariantCulture);
+            var start2 = (start + offset).ToString("F3", CultureInfo.InvariantCulture);
+            var end2 = (end + offset).ToString("F3", CultureInfo.InvariantCulture);
             var args = $"-v quiet -select_streams v:0 -skip_frame nokey -show_entries frame=best_effort_timestamp_time " +
                        $"-of csv=p=0 -read_intervals {start2}%{end2} \"{filePath}\"";
             var (_, _, stdout) = await RunProcessAsync(_ffprobePath, args, ct: ct);
 
-            var times = ParseKeyframeTimes(stdout);
+            var times = ParseKeyframeTimes(stdout, offset);
             // First() relies on the same ascending order to pick the earliest keyframe at or after
             // the target. Windows are clamped to the duration, and a miss returns the duration so
             // the cut runs to the end.
@@ -502,7 +504,12 @@ public partial class FFmpegService
         return duration;
     }
 
-    private static List<double> ParseKeyframeTimes(string output)
+    /// <summary>
+    /// -read_intervals and the frame times count in the file's own timestamps, which start at the
+    /// format's start time (1.4 s or later for .ts/.mts), while -ss counts from the file's start.
+    /// The times are returned counted from the start, as the cut expects.
+    /// </summary>
+    private static List<double> ParseKeyframeTimes(string output, double offset)
     {
         var result = new List<double>();
         foreach (var line in output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
@@ -511,7 +518,7 @@ public partial class FFmpegService
             // timestamps, are skipped.
             var trimmed = line.Trim().TrimEnd(',');
             if (double.TryParse(trimmed, NumberStyles.Float, CultureInfo.InvariantCulture, out var t))
-                result.Add(t);
+                result.Add(t - offset);
         }
         return result;
     }
@@ -531,8 +538,9 @@ public partial class FFmpegService
 
         string subtitleArgs = await GetSubtitleArgsAsync(outputPath, inputPath, ct);
         // -ss before -i seeks the input, and with -c copy the cut begins on the keyframe found
-        // above. -t is the keyframe-to-keyframe length.
-        var args = $"-ss {ssArg} -t {tArg} -i \"{inputPath}\" -c copy {subtitleArgs} -avoid_negative_ts 1 -y \"{outputPath}\"";
+        // above. -t is the keyframe-to-keyframe length; after -i it also trims the chapters copied
+        // from the source to the cut.
+        var args = $"-ss {ssArg} -i \"{inputPath}\" -t {tArg} -c copy {subtitleArgs} -avoid_negative_ts 1 -y \"{outputPath}\"";
         var (exitCode, stdErr, _) = await RunProcessAsync(_ffmpegPath, args, ct: ct);
 
         if (exitCode != 0)
@@ -1176,9 +1184,16 @@ public partial class FFmpegService
         }
     }
 
-    public async Task<double> GetDurationAsync(string filePath, CancellationToken ct = default)
+    public Task<double> GetDurationAsync(string filePath, CancellationToken ct = default) =>
+        GetFormatSecondsAsync(filePath, "duration", ct);
+
+    /// <summary>A start time that can't be read (N/A) is 0, which leaves the keyframe search as it was.</summary>
+    private Task<double> GetStartTimeAsync(string filePath, CancellationToken ct) =>
+        GetFormatSecondsAsync(filePath, "start_time", ct);
+
+    private async Task<double> GetFormatSecondsAsync(string filePath, string entry, CancellationToken ct)
     {
-        var args = $"-v error -show_entries format=duration -of default=noprint_wrappers=1:nokey=1 \"{filePath}\"";
+        var args = $"-v error -show_entries format={entry} -of default=noprint_wrappers=1:nokey=1 \"{filePath}\"";
         var (exitCode, _, stdout) = await RunProcessAsync(_ffprobePath, args, ct: ct);
         // This returns 0 when the probe fails or the duration can't be parsed, and
         // ReportTimeProgress treats 0 as no progress.
@@ -1220,7 +1235,7 @@ public partial class FFmpegService
 
                 var ssArg = kfStart.ToString("F3", CultureInfo.InvariantCulture);
                 var tArg = (kfEnd - kfStart).ToString("F3", CultureInfo.InvariantCulture);
-                var args = $"-ss {ssArg} -t {tArg} -i \"{inputPath}\" -c copy -avoid_negative_ts 1 -y \"{segPath}\"";
+                var args = $"-ss {ssArg} -i \"{inputPath}\" -t {tArg} -c copy -avoid_negative_ts 1 -y \"{segPath}\"";
 
                 var (exitCode, stdErr, _) = await RunProcessAsync(_ffmpegPath, args, ct: ct);
                 if (exitCode != 0)
