@@ -3,16 +3,16 @@ using System.IO;
 using System.Text;
 using System.Windows;
 using System.Windows.Threading;
+using VideoForge.Services;
 
 namespace VideoForge;
 
 public partial class App : Application
 {
     /// <summary>
-    /// Crash logs go beside the executable, so a read-only install folder makes every write fail
-    /// and the catch below drops the log silently.
+    /// Crash logs go in the per-user folder, which stays writable where the install folder is not.
     /// </summary>
-    private static readonly string CrashDir = Path.Combine(AppContext.BaseDirectory, "crashes");
+    private static readonly string CrashDir = Path.Combine(UserDataPaths.PerUserFolder, "crashes");
 
     protected override void OnStartup(StartupEventArgs e)
     {

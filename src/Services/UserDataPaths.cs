@@ -1,7 +1,7 @@
 namespace VideoForge.Services;
 
 /// <summary>
-/// The per-user folder that holds the settings file.
+/// The per-user folder that holds the settings file and the crash logs.
 /// </summary>
 public static class UserDataPaths
 {
@@ -12,7 +12,7 @@ public static class UserDataPaths
 
     /// <summary>
     /// Set once a delete was asked for, even when it failed: the program then exits without
-    /// saving, so nothing may write the folder again.
+    /// saving, so no save may write the folder again.
     /// </summary>
     public static bool IsDeleted { get; private set; }
 
