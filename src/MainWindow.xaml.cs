@@ -357,7 +357,7 @@ namespace VideoForge
         }
 
         private void MnuReadMe_Click(object sender, RoutedEventArgs e) =>
-            BrowserLauncher.Open("https://docs.example/software/VideoForge_readme.html");
+            BrowserLauncher.Open("https://zaltalor.info/software/VideoForge_readme.html");
 
         private void MnuAbout_Click(object sender, RoutedEventArgs e)
         {

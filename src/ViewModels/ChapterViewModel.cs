@@ -107,7 +107,7 @@ public partial class ChapterViewModel : ObservableObject, IProcessingTab
     [RelayCommand]
     private void PlayInPlayer()
     {
-        if (InputFilePath != null)
+        if (!string.IsNullOrEmpty(InputFilePath))
             _main.PlayInPlayer(InputFilePath);
     }
 

@@ -104,7 +104,7 @@ public partial class ExtractViewModel : ObservableObject, IProcessingTab
     [RelayCommand]
     private void PlayInPlayer()
     {
-        if (InputFilePath != null)
+        if (!string.IsNullOrEmpty(InputFilePath))
             _main.PlayInPlayer(InputFilePath);
     }
 
