@@ -20,6 +20,8 @@ public partial class MergeViewModel : ObservableObject, IProcessingTab
     public MergeViewModel(MainViewModel main)
     {
         _main = main;
+        // An emptied list empties the output path, so the next files get a fresh name.
+        Files.CollectionChanged += (_, _) => { if (Files.Count == 0) OutputFilePath = null; };
     }
 
     [RelayCommand]
