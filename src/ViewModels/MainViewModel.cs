@@ -233,7 +233,11 @@ public partial class MainViewModel : ObservableObject
         var notice = Lang.RotationNotice(FFmpegService.AdviseRotationOutput(extension, sourceInfo, outputAudioCodec, keepsSubtitles));
         if (notice != null)
             MessageBox.Show(notice, "VideoForge", MessageBoxButton.OK, MessageBoxImage.Information);
-        return Path.ChangeExtension(outputPath, extension);
+        var resolved = Path.ChangeExtension(outputPath, extension);
+        // A changed extension must not land on an earlier output: a taken name is numbered as GenerateOutputPath does.
+        for (int counter = 2; resolved != outputPath && File.Exists(resolved); counter++)
+            resolved = $"{Path.ChangeExtension(outputPath, null)}_{counter}{extension}";
+        return resolved;
     }
 
     private void SaveSettings()
