@@ -424,7 +424,7 @@ public partial class FFmpegService
         "ac3" => ".ac3",
         "eac3" => ".eac3",
         "alac" => ".m4a",
-        "pcm_s16le" or "pcm_s16be" or "pcm_s24le" or "pcm_s32le" or "pcm_f32le" => ".wav",
+        "pcm_s16le" or "pcm_s24le" or "pcm_s32le" or "pcm_f32le" => ".wav",
         _ => ".mka",
     };
 

@@ -19,6 +19,13 @@ public class DemuxTests
         var wav = Path.Combine(TestMedia.Dir, "demux_audio.wav");
         await ffmpeg.DemuxAudioAsync(clip, wav, "wav");
         Assert.Equal(new[] { "audio:pcm_s16le" }, TestMedia.Streams(wav));
+
+        // Big-endian PCM (QuickTime "twos"), which WAV can't hold, is copied into Matroska audio.
+        var camera = TestMedia.Make("demux_twos.mov",
+            "-f lavfi -i testsrc=size=320x240:rate=25:duration=1 -f lavfi -i sine=duration=1 -c:v libx264 -preset ultrafast -pix_fmt yuv420p -c:a pcm_s16be");
+        var twos = Path.Combine(TestMedia.Dir, "demux_twos_audio" + FFmpegService.AudioExtensionForCodec((await ffmpeg.ProbeAsync(camera)).AudioCodec));
+        await ffmpeg.DemuxAudioAsync(camera, twos, "copy");
+        Assert.Equal(new[] { "audio:pcm_s16be" }, TestMedia.Streams(twos));
     }
 
     [Fact]
