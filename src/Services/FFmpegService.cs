@@ -1421,7 +1421,12 @@ public partial class FFmpegService
         var dir = Path.GetDirectoryName(inputPath) ?? "";
         var name = Path.GetFileNameWithoutExtension(inputPath);
         var ext = overrideExt ?? Path.GetExtension(inputPath);
-        var outputPath = Path.Combine(dir, $"{name}_{suffix}{ext}");
+        return FreeOutputPath(dir, $"{name}_{suffix}", ext);
+    }
+
+    public static string FreeOutputPath(string dir, string name, string ext)
+    {
+        var outputPath = Path.Combine(dir, $"{name}{ext}");
 
         // Avoid overwriting existing files
         int counter = 2;
@@ -1429,7 +1434,7 @@ public partial class FFmpegService
         // existence at call time is checked, and nothing is created.
         while (File.Exists(outputPath))
         {
-            outputPath = Path.Combine(dir, $"{name}_{suffix}_{counter}{ext}");
+            outputPath = Path.Combine(dir, $"{name}_{counter}{ext}");
             counter++;
         }
         return outputPath;

@@ -80,16 +80,9 @@ public partial class DemuxViewModel : ObservableObject, IProcessingTab
         var ext = OutputFormat == "wav" ? ".wav"
             : !string.IsNullOrEmpty(_detectedAudioCodec) ? FFmpegService.AudioExtensionForCodec(_detectedAudioCodec) : ".mka";
 
-        var output = Path.Combine(dir, $"{name}_audio{ext}");
-        int counter = 2;
-        // Counts up until a free name is found, so no existing file is overwritten. For example,
-        // if clip_audio.aac exists, clip_audio_2.aac is tried next.
-        while (File.Exists(output))
-        {
-            output = Path.Combine(dir, $"{name}_audio_{counter}{ext}");
-            counter++;
-        }
-        OutputFilePath = output;
+        // A taken name is numbered, so no existing file is overwritten: if clip_audio.aac exists,
+        // clip_audio_2.aac is tried next.
+        OutputFilePath = FFmpegService.FreeOutputPath(dir, $"{name}_audio", ext);
     }
 
     [RelayCommand]

@@ -233,11 +233,9 @@ public partial class MainViewModel : ObservableObject
         var notice = Lang.RotationNotice(FFmpegService.AdviseRotationOutput(extension, sourceInfo, outputAudioCodec, keepsSubtitles));
         if (notice != null)
             MessageBox.Show(notice, "VideoForge", MessageBoxButton.OK, MessageBoxImage.Information);
-        var resolved = Path.ChangeExtension(outputPath, extension);
-        // A changed extension must not land on an earlier output: a taken name is numbered as GenerateOutputPath does.
-        for (int counter = 2; resolved != outputPath && File.Exists(resolved); counter++)
-            resolved = $"{Path.ChangeExtension(outputPath, null)}_{counter}{extension}";
-        return resolved;
+        // A changed extension must not land on an earlier output, so a taken name is numbered.
+        return extension == Path.GetExtension(outputPath) ? outputPath
+            : FFmpegService.FreeOutputPath(Path.GetDirectoryName(outputPath) ?? "", Path.GetFileNameWithoutExtension(outputPath), extension);
     }
 
     private void SaveSettings()
