@@ -37,13 +37,17 @@ public static class Mp4ChapterWriter
 
         // 3. Get timescale and duration from mvhd
         var mvhdBox = moovBoxes.First(b => b.Type == "mvhd").Data;
-        // The chapter track uses this movie timescale in its mdhd when no text track exists, so
-        // its sample durations in ticks must use the same timescale.
+        // A new chapter track uses this movie timescale in its mdhd, so its sample durations in
+        // ticks must use the same timescale; a reused one scales them to its own.
         var (timescale, durationTs) = ParseMvhd(mvhdBox);
 
-        // 4. Find existing text track if any
+        // 4. Find the existing chapter track if any: a text track that a tref.chap points to.
+        //    Other text tracks are subtitles and stay as they are.
+        var chapRefIds = moovBoxes.Where(b => b.Type == "trak").SelectMany(b => ParseBoxes(b.Data, 8).Where(t => t.Type == "tref"))
+            .SelectMany(t => ParseBoxes(t.Data, 8).Where(r => r.Type == "chap"))
+            .SelectMany(r => Enumerable.Range(0, (r.Data.Length - 8) / 4).Select(i => ReadBE32(r.Data, 8 + 4 * i))).ToHashSet();
         var existingTextTrak = moovBoxes.FirstOrDefault(b =>
-            b.Type == "trak" && GetHandler(b.Data) == "text");
+            b.Type == "trak" && GetHandler(b.Data) == "text" && chapRefIds.Contains(GetTrackId(b.Data)));
 
         // 5. Build chapter samples
         //    Each sample: [2-byte len][UTF-8 title]
@@ -86,22 +90,22 @@ public static class Mp4ChapterWriter
             sampleDurations.Add(sEnd - sStart);
         }
 
-        // 7. Build chapter trak box, reusing the existing text track if present. A new one takes
-        //    the next free track id (tkhd track_ID is at 20 in version 0, 28 in version 1).
-        var chapTrackId = moovBoxes.Where(b => b.Type == "trak").Select(b => ParseBoxes(b.Data, 8).First(t => t.Type == "tkhd").Data)
-            .Max(t => ReadBE32(t, t[8] == 0 ? 20 : 28)) + 1;
+        // 7. Build chapter trak box, reusing the existing chapter track if present. A new one takes
+        //    the next free track id, and mvhd's next_track_ID (its last field) moves past it.
+        var chapTrackId = moovBoxes.Where(b => b.Type == "trak").Max(b => GetTrackId(b.Data)) + 1;
+        if (existingTextTrak == null)
+            WriteBE32(mvhdBox, mvhdBox.Length - 4, chapTrackId + 1);
         var chapterTrakData = existingTextTrak != null
-            ? BuildChapTrakFromExisting(existingTextTrak.Data, sampleEntries, sampleDurations, chapterChunkOffset)
+            ? BuildChapTrakFromExisting(existingTextTrak.Data, timescale, sampleEntries, sampleDurations, chapterChunkOffset)
             : BuildNewChapTrak(chapTrackId, timescale, durationTs, sampleEntries, sampleDurations, chapterChunkOffset);
 
         // 8. Rebuild moov with trak replaced (or added)
         var newMoovChildren = new List<byte>();
         foreach (var box in moovBoxes)
         {
-            // Every track with a "text" handler is dropped, not only the one found above, so the
-            // rebuilt moov holds exactly one text track.
-            if (box.Type == "trak" && GetHandler(box.Data) == "text")
-                continue; // skip old text track, we add our own
+            // Only the chapter track found above is dropped; subtitle text tracks stay.
+            if (box == existingTextTrak)
+                continue; // skip old chapter track, we add our own
             // udta keeps the file's tags; only a chpl chapter list inside it is dropped.
             if (box.Type == "udta")
             {
@@ -116,7 +120,7 @@ public static class Mp4ChapterWriter
             // For audio/video tracks, add a tref.chap reference to our new track
             if (existingTextTrak == null && box.Type == "trak")
             {
-                // A tref.chap is added only when no text track existed. With a replaced text
+                // A tref.chap is added only when no chapter track existed. With a replaced chapter
                 // track, the audio and video tracks are kept byte for byte.
                 var handler = GetHandler(box.Data);
                 if (handler is "vide" or "soun")
@@ -159,12 +163,17 @@ public static class Mp4ChapterWriter
             WriteBE32(fs, (int)newMdatSize);
         }
 
-        // 11. Seek to the old moov and write chapter payload + new moov
+        // 11. Seek to the old moov and write chapter payload + new moov, then the boxes that
+        //     followed the old moov (free, uuid, meta), which hold no sample data
+        fs.Seek(moovStart + moovData.Length, SeekOrigin.Begin);
+        var tail = new byte[fs.Length - fs.Position];
+        fs.ReadExactly(tail);
         fs.Seek(moovStart, SeekOrigin.Begin);
         // The payload must come first so that it sits exactly at moovStart, the chunk offset
         // already baked into the sample table.
         fs.Write(chapterMdatPayload);
         fs.Write(newMoovData);
+        fs.Write(tail);
         // The new moov can be shorter than the old one, so trailing bytes are cut off.
         fs.SetLength(fs.Position); // truncate any leftover
     }
@@ -173,6 +182,7 @@ public static class Mp4ChapterWriter
 
     private static byte[] BuildChapTrakFromExisting(
         byte[] oldTrak,
+        int movieTimescale,
         List<byte[]> samples,
         List<long> durations,
         long chunkOffset)
@@ -209,6 +219,9 @@ public static class Mp4ChapterWriter
         // The mdhd timescale is at 20 in version 0 and at 28 in version 1, after the creation and
         // modification times.
         int oldTs = mdhdOld[8] == 0 ? ReadBE32(mdhdOld, 20) : ReadBE32(mdhdOld, 28);
+        // The durations come in movie ticks; under the kept media timescale (say 1000 against a
+        // movie's 600) they are scaled to it.
+        durations = durations.Select(d => d * oldTs / movieTimescale).ToList();
 
         // Build tkhd
         var tkhdBody = new byte[80]; // v0 body minus fullbox hdr
@@ -226,7 +239,7 @@ public static class Mp4ChapterWriter
         // Build mdhd from old
         var mdhdBody = new byte[20]; // v0: 20 bytes
         WriteBE32(mdhdBody, 8, oldTs);
-        WriteBE32(mdhdBody, 12, (int)Math.Min(trackDuration, int.MaxValue));
+        WriteBE32(mdhdBody, 12, (int)Math.Min(trackDuration * oldTs / movieTimescale, int.MaxValue));
         // "und" is packed as three 5-bit letters minus 0x60: (21<<10)|(14<<5)|4 = 0x55C4.
         WriteBE16(mdhdBody, 16, 0x55C4); // language = 'und'
         var mdhd = MakeFullBox("mdhd", 0, 0, mdhdBody);
@@ -291,11 +304,12 @@ public static class Mp4ChapterWriter
         var hdlr = MakeFullBox("hdlr", 0, 0, hdlrBody);
 
         // stsd with chapter sample entry description inside
-        var chapDesc = new byte[51]; // 4 (size) + 4 (type='text') + 43 (desc)
-        // The entry's own size field must match the array length. Every byte after the type is
-        // left zero.
-        WriteBE32(chapDesc, 0, 51);
+        var chapDesc = new byte[59]; // 4 (size) + 4 (type='text') + 6 (reserved) + 2 (data ref index) + 43 (desc)
+        // The entry's own size field must match the array length. The data reference index 1
+        // points at the dref's one entry; the text description's fields are left zero.
+        WriteBE32(chapDesc, 0, 59);
         Array.Copy(System.Text.Encoding.ASCII.GetBytes("text"), 0, chapDesc, 4, 4);
+        WriteBE16(chapDesc, 14, 1);
         var stsdBody = new byte[4]; // entry count
         WriteBE32(stsdBody, 0, 1);
         var stsdFull = Concat(stsdBody, chapDesc);
@@ -381,21 +395,25 @@ public static class Mp4ChapterWriter
     private static byte[] EnsureTrefChap(byte[] trakData, int chapTrackId)
     {
         var trakBoxes = ParseBoxes(trakData, 8);
-        var hasTref = trakBoxes.Any(b => b.Type == "tref");
-        if (hasTref)
-            return trakData; // already has tref, skip for simplicity
+        // An existing tref keeps its references (a timecode's tmcd, say); a chap among them gets
+        // the new id added.
+        var oldRefs = trakBoxes.Where(b => b.Type == "tref").SelectMany(b => ParseBoxes(b.Data, 8)).ToList();
+        var oldChapIds = oldRefs.Where(r => r.Type == "chap").SelectMany(r => r.Data.Skip(8)).ToArray();
 
         // Build tref box containing chap reference
-        var chapRef = MakeBox("chap", BitConverter.GetBytes(chapTrackId).Reverse().ToArray());
+        var chapRef = MakeBox("chap", Concat(oldChapIds, BitConverter.GetBytes(chapTrackId).Reverse().ToArray()));
         // chapRef holds the track id big-endian: reversing BitConverter's bytes gives that order
         // on a little-endian host.
-        var tref = MakeBox("tref", chapRef);
+        var tref = MakeBox("tref", Concat(oldRefs.Where(r => r.Type != "chap").SelectMany(r => r.Data).ToArray(), chapRef));
 
         // Insert tref after tkhd
         var newOut = new List<byte>();
-        // tref is inserted directly after tkhd. All other children keep their order.
+        // tref is inserted directly after tkhd, in place of an old one. All other children keep
+        // their order.
         foreach (var box in trakBoxes)
         {
+            if (box.Type == "tref")
+                continue;
             newOut.AddRange(box.Data);
             if (box.Type == "tkhd")
                 newOut.AddRange(tref);
@@ -425,6 +443,13 @@ public static class Mp4ChapterWriter
             pos += size;
         }
         return result;
+    }
+
+    /// <summary>tkhd's track_ID is at 20 in version 0 and at 28 in version 1.</summary>
+    private static int GetTrackId(byte[] trakData)
+    {
+        var tkhd = ParseBoxes(trakData, 8).First(t => t.Type == "tkhd").Data;
+        return ReadBE32(tkhd, tkhd[8] == 0 ? 20 : 28);
     }
 
     private static string? GetHandler(byte[] trakData)

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using VideoForge.Models;
 using VideoForge.Services;
 
@@ -42,6 +43,44 @@ public class ChapterWriterTests
         Mp4ChapterWriter.WriteChapters(path, Chapters((0, "Start"), (1.5, "Middle")));
         Assert.Equal(2, Count(path, "audio"));
         Assert.Equal(new[] { "0 Start", "1.5 Middle" }, await ReadBack(path));
+    }
+
+    [Fact]
+    public async Task BoxesAfterMoovAreKept()
+    {
+        var path = TestMedia.Clip("cw_tail.mp4", 2);
+        byte[] free = [0, 0, 0, 16, (byte)'f', (byte)'r', (byte)'e', (byte)'e', 1, 2, 3, 4, 5, 6, 7, 8];
+        File.AppendAllBytes(path, free);
+        Mp4ChapterWriter.WriteChapters(path, Chapters((0, "A"), (1, "B")));
+        Assert.Equal(free, File.ReadAllBytes(path)[^16..]);
+        Assert.Equal(new[] { "0 A", "1 B" }, await ReadBack(path));
+    }
+
+    [Fact]
+    public async Task MovSubtitleTrackStaysAndATrackWithATimecodeReferenceGetsTheChapters()
+    {
+        var srt = Path.Combine(TestMedia.Dir, "cw_movsub.srt");
+        File.WriteAllText(srt, "1\n00:00:00,000 --> 00:00:01,000\nHello\n");
+        var path = TestMedia.Make("cw_sub.mov", $"-f lavfi -i testsrc=size=64x48:rate=5:duration=3 -i \"{srt}\" -map 0 -map 1 " +
+                                                "-c:v libx264 -preset ultrafast -pix_fmt yuv420p -c:s mov_text -timecode 01:00:00:00");
+        Mp4ChapterWriter.WriteChapters(path, Chapters((0, "Start"), (1.5, "Middle")));
+        Assert.Equal(new[] { "0 Start", "1.5 Middle" }, await ReadBack(path));
+        Assert.Equal(1, Count(path, "subtitle"));
+    }
+
+    [Fact]
+    public async Task ExistingChapterTrackWithItsOwnTimescaleGetsTheNewTimes()
+    {
+        var meta = Path.Combine(TestMedia.Dir, "cw_meta.txt");
+        File.WriteAllText(meta, ";FFMETADATA1\n[CHAPTER]\nTIMEBASE=1/1000\nSTART=0\nEND=3000\ntitle=Old\n");
+        var path = TestMedia.Make("cw_ts.mov", $"-f lavfi -i testsrc=size=64x48:rate=5:duration=3 -i \"{meta}\" -map_chapters 1 " +
+                                               "-c:v libx264 -preset ultrafast -pix_fmt yuv420p -movie_timescale 600");
+        // The chapter track is the last one: its media timescale becomes 1200 against the movie's 600.
+        var bytes = File.ReadAllBytes(path);
+        BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(bytes.AsSpan().LastIndexOf("mdhd"u8) + 16), 1200);
+        File.WriteAllBytes(path, bytes);
+        Mp4ChapterWriter.WriteChapters(path, Chapters((0, "A"), (2, "B")));
+        Assert.Equal(new[] { "0 A", "2 B" }, await ReadBack(path));
     }
 
     [Fact]
