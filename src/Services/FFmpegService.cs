@@ -1136,7 +1136,8 @@ public partial class FFmpegService
                 sb.AppendLine($"TIMEBASE=1/1000");
                 sb.AppendLine($"START={startMs}");
                 sb.AppendLine($"END={endMs}");
-                sb.AppendLine($"title={sorted[i].Name}");
+                // FFmetadata takes '=', ';', '#', '\' and line breaks in a value only behind a backslash.
+                sb.AppendLine($"title={Regex.Replace(sorted[i].Name, @"[=;#\\\r\n]", @"\$0")}");
             }
 
             // The file is written without a byte-order mark, so ";FFMETADATA1" is its very first
