@@ -3,6 +3,8 @@ using VideoForge.Services;
 
 namespace VideoForge.Tests;
 
+// WriteChaptersAsync has one metadata file per process: the classes that call it don't run at the same time.
+[Collection("ChapterMetadataFile")]
 public class ChapterTabTests
 {
     private static readonly ChapterInfo[] ThreeChapters =

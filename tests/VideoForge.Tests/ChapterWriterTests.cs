@@ -4,7 +4,9 @@ using VideoForge.Services;
 
 namespace VideoForge.Tests;
 
+// WriteChaptersAsync has one metadata file per process: the classes that call it don't run at the same time.
 /// <summary>Faults of writing and removing chapters in place: the user's file must keep its layout, streams and tags.</summary>
+[Collection("ChapterMetadataFile")]
 public class ChapterWriterTests
 {
     private static ChapterInfo[] Chapters(params (double s, string name)[] cs) =>
