@@ -39,10 +39,20 @@ public static class Mp4ChapterWriter
         var mvhd = boxes.First(b => b.Type == "mvhd").Data;
         var (timescale, durationTs) = ParseMvhd(mvhd);
 
-        var oldChapTrak = boxes.FirstOrDefault(b => b.Type == "trak" && GetHandler(b.Data) == "text");
+        // The chapter track is the text track that a tref/chap points to; other text tracks are
+        // subtitles and stay.
+        var chapRefIds = boxes.Where(b => b.Type == "trak").SelectMany(b => ParseBoxes(b.Data, 8).Where(t => t.Type == "tref"))
+            .SelectMany(t => ParseBoxes(t.Data, 8).Where(r => r.Type == "chap"))
+            .SelectMany(r => Enumerable.Range(0, (r.Data.Length - 8) / 4).Select(i => ReadBE32(r.Data, 8 + 4 * i))).ToHashSet();
+        var oldChapTrak = boxes.FirstOrDefault(b => b.Type == "trak" && GetHandler(b.Data) == "text" && chapRefIds.Contains(GetTrackId(b.Data)));
 
+        // Samples are laid end to end from 0, so a first chapter later than 0 gets an untitled
+        // sample before it.
+        var sortedChaps = chapters.OrderBy(c => c.Time).ToList();
+        if (sortedChaps.Count > 0 && sortedChaps[0].Time > TimeSpan.Zero)
+            sortedChaps.Insert(0, new Models.ChapterInfo());
         var sampleData = new List<byte[]>();
-        foreach (var ch in chapters.OrderBy(c => c.Time))
+        foreach (var ch in sortedChaps)
         {
             var nameBytes = System.Text.Encoding.UTF8.GetBytes(ch.Name);
             var sample = new byte[2 + nameBytes.Length];
@@ -62,7 +72,6 @@ public static class Mp4ChapterWriter
         // old moov starts) so original samples never shift. The mdat size is
         // extended by mdatPayload.Length.
         long chapSampleFileOffset = moovOffset;
-        var sortedChaps = chapters.OrderBy(c => c.Time).ToList();
         var chapDurations = new List<long>();
         for (int i = 0; i < sortedChaps.Count; i++)
         {
@@ -76,22 +85,31 @@ public static class Mp4ChapterWriter
             chapDurations.Add(endMs - startMs);
         }
 
+        // A new chapter trak takes the next free track ID, and mvhd's next_track_ID (its last
+        // field) moves past it.
+        var chapTrackId = boxes.Where(b => b.Type == "trak").Max(b => GetTrackId(b.Data)) + 1;
+        if (oldChapTrak is null)
+            WriteBE32(mvhd, mvhd.Length - 4, chapTrackId + 1);
         var chapTrakBytes = oldChapTrak is not null
-            ? BuildChapTrakFromExisting(oldChapTrak.Data, sampleData, chapDurations, chapSampleFileOffset)
-            : BuildNewChapTrak(timescale, durationTs, sampleData, chapDurations, chapSampleFileOffset);
+            ? BuildChapTrakFromExisting(oldChapTrak.Data, timescale, sampleData, chapDurations, chapSampleFileOffset)
+            : BuildNewChapTrak(chapTrackId, timescale, durationTs, sampleData, chapDurations, chapSampleFileOffset);
 
         // Rebuild moov: remove any existing chapter trak and, when a new chapter
         // trak is created, add tref/chap to the media tracks.
         var newChildren = new List<byte>();
         foreach (var box in boxes)
         {
-            if (box.Type == "trak" && GetHandler(box.Data) == "text")
+            if (box == oldChapTrak)
                 continue; // drop old chapter track
 
+            // The user data box keeps the file's tags; only its inline chapter list (chpl) goes.
             if (box.Type == "udta")
-                continue; // drop user data box — may hold inline chapter list
+            {
+                newChildren.AddRange(MakeBox("udta", ParseBoxes(box.Data, 8).Where(b => b.Type != "chpl").SelectMany(b => b.Data).ToArray()));
+                continue;
+            }
 
-            // A tref/chap is added only when a new chapter track is built. A reused text track
+            // A tref/chap is added only when a new chapter track is built. A reused chapter track
             // keeps its track ID, so references already pointing at it stay valid.
             if (oldChapTrak is null && box.Type == "trak")
             {
@@ -99,7 +117,7 @@ public static class Mp4ChapterWriter
                 if (handler is "vide" or "soun")
                 {
                     // Update this trak's tref/chap to point at our new chapter trak.
-                    var rewritten = EnsureTrefChap(box.Data, chapTrackId: 3);
+                    var rewritten = EnsureTrefChap(box.Data, chapTrackId);
                     newChildren.AddRange(rewritten);
                     continue;
                 }
@@ -132,10 +150,16 @@ public static class Mp4ChapterWriter
             WriteBE32(fs, (int)newMdatSize);
         }
 
-        // Append chapter samples at mdat tail, then moov at EOF.
+        // Boxes after the old moov (free, uuid, meta) hold no samples; they follow the new moov.
+        fs.Seek(moovOffset + moovData.Length, SeekOrigin.Begin);
+        var tail = new byte[fs.Length - fs.Position];
+        fs.ReadExactly(tail);
+
+        // Append chapter samples at mdat tail, then moov and the boxes that followed it.
         fs.Seek(moovOffset, SeekOrigin.Begin);
         fs.Write(mdatPayload);
         fs.Write(moovBytes);
+        fs.Write(tail);
 
         // Truncate remainder.
         fs.SetLength(fs.Position);
@@ -143,6 +167,7 @@ public static class Mp4ChapterWriter
 
     private static byte[] BuildChapTrakFromExisting(
         byte[] oldTrak,
+        int movieTimescale,
         List<byte[]> samples,
         List<long> durations,
         long chunkOffset)
@@ -165,7 +190,7 @@ public static class Mp4ChapterWriter
             trackId = ReadBE32(oldTkhd, 28);
             trackDurationTs = ReadBE64(oldTkhd, 36);
         }
-        // The fallback 3 matches the ID used by BuildNewChapTrak and EnsureTrefChap.
+        // A zero or negative ID falls back to 3.
         if (trackId <= 0)
             trackId = 3;
 
@@ -180,8 +205,10 @@ public static class Mp4ChapterWriter
         var oldStbl = ParseBoxes(minfKids.First(b => b.Type == "stbl").Data, 8);
         var oldStsd = oldStbl.First(b => b.Type == "stsd").Data;
 
-        // Keep the old track's media timescale.
+        // Keep the old track's media timescale. The durations come in movie units, so they are
+        // scaled to it (1000 against a movie's 600, say).
         int timescale = mdhd[8] == 0 ? ReadBE32(mdhd, 20) : ReadBE32(mdhd, 28);
+        durations = durations.Select(d => d * timescale / movieTimescale).ToList();
 
         // This body excludes version/flags, which MakeFullBox prepends. The offsets are: trackID
         // 8, duration 16, matrix 36..71. 0x00010000 is 1.0 in 16.16 fixed point, and 0x40000000 is
@@ -199,7 +226,7 @@ public static class Mp4ChapterWriter
         // code at 16.
         var mdiaData = new byte[20];
         WriteBE32(mdiaData, 8, timescale);
-        WriteBE32(mdiaData, 12, (int)Math.Min(trackDurationTs, int.MaxValue));
+        WriteBE32(mdiaData, 12, (int)Math.Min(trackDurationTs * timescale / movieTimescale, int.MaxValue));
         WriteBE16(mdiaData, 16, 0x55c4);          // language "und"
         var newMdhd = MakeFullBox("mdhd", 0, 0, mdiaData);
 
@@ -224,6 +251,7 @@ public static class Mp4ChapterWriter
     }
 
     private static byte[] BuildNewChapTrak(
+        int trackId,
         int timescale,
         long durationTs,
         List<byte[]> samples,
@@ -231,7 +259,7 @@ public static class Mp4ChapterWriter
         long chunkOffset)
     {
         var tkhd = new byte[80];
-        WriteBE32(tkhd, 8, 3);   // trackID=3
+        WriteBE32(tkhd, 8, trackId);
         WriteBE32(tkhd, 16, (int)Math.Min(durationTs, int.MaxValue));
         WriteBE32(tkhd, 36, 0x00010000);
         WriteBE32(tkhd, 52, 0x00010000);
@@ -250,9 +278,12 @@ public static class Mp4ChapterWriter
         Buffer.BlockCopy(nameBytes, 0, hdlrData, 20, nameBytes.Length);
         var newHdlr = MakeFullBox("hdlr", 0, 0, hdlrData);
 
-        var textSample = new byte[51];
-        WriteBE32(textSample, 0, 51);
+        // size, 'text', 6 reserved bytes, data reference index 1 (the dref's one entry), then 43
+        // bytes of text description left zero.
+        var textSample = new byte[59];
+        WriteBE32(textSample, 0, 59);
         Array.Copy(System.Text.Encoding.ASCII.GetBytes("text"), 0, textSample, 4, 4);
+        WriteBE16(textSample, 14, 1);
         var entryCount = new byte[4];
         WriteBE32(entryCount, 0, 1);
         var stsd = MakeFullBox("stsd", 0, 0, Concat(entryCount, textSample));
@@ -327,24 +358,25 @@ public static class Mp4ChapterWriter
 
     private static byte[] EnsureTrefChap(byte[] trakData, int chapTrackId)
     {
-        // A trak that already has a tref is left unchanged; otherwise a tref
-        // with the chap reference is inserted right after tkhd.
+        // A tref with the chap reference is inserted right after tkhd. An existing tref is
+        // replaced by one that keeps its other references and adds the ID to its chap.
         var boxes = ParseBoxes(trakData, 8);
-        var hasTref = boxes.Any(b => b.Type == "tref");
-        if (hasTref)
-            return trakData;
+        var oldRefs = boxes.Where(b => b.Type == "tref").SelectMany(b => ParseBoxes(b.Data, 8)).ToList();
+        var oldChapIds = oldRefs.Where(r => r.Type == "chap").SelectMany(r => r.Data.Skip(8)).ToArray();
 
         // BitConverter gives host byte order, and reversing it yields the big-endian ID on
         // little-endian hosts.
         var bin = BitConverter.GetBytes(chapTrackId);
-        var chap = MakeBox("chap", bin.Reverse().ToArray());
-        var tref = MakeBox("tref", chap);
+        var chap = MakeBox("chap", Concat(oldChapIds, bin.Reverse().ToArray()));
+        var tref = MakeBox("tref", Concat(oldRefs.Where(r => r.Type != "chap").SelectMany(r => r.Data).ToArray(), chap));
 
         var outBytes = new List<byte>();
         // The other children are copied unchanged and in their original order. MakeBox then
         // recomputes the trak size for the added tref.
         foreach (var b in boxes)
         {
+            if (b.Type == "tref")
+                continue;
             outBytes.AddRange(b.Data);
             if (b.Type == "tkhd")
                 outBytes.AddRange(tref); // place tref right after tkhd
@@ -373,6 +405,13 @@ public static class Mp4ChapterWriter
             p += size;
         }
         return list;
+    }
+
+    // tkhd version 0 holds track_ID at 20, version 1 at 28.
+    private static int GetTrackId(byte[] trakData)
+    {
+        var tkhd = ParseBoxes(trakData, 8).First(b => b.Type == "tkhd").Data;
+        return ReadBE32(tkhd, tkhd[8] == 0 ? 20 : 28);
     }
 
     private static string? GetHandler(byte[] trakData)
