@@ -46,6 +46,8 @@ public partial class ChapterViewModel : ObservableObject, IProcessingTab
         try
         {
             var chapters = await _main.FFmpeg.ExtractChaptersAsync(filePath);
+            // An extraction that ends after the input changed again is dropped.
+            if (filePath != InputFilePath) return;
             Chapters.Clear();
             foreach (var ch in chapters) Chapters.Add(ch);
             StatusText = chapters.Count > 0 ? Lang.Get("ChapterExtracted", chapters.Count) : Lang.Get("NoChaptersFound");

@@ -50,13 +50,17 @@ public partial class DemuxViewModel : ObservableObject, IProcessingTab
             return;
         }
 
+        // A probe that ends after the input changed again is dropped.
+        var path = InputFilePath;
         try
         {
-            var info = await _main.FFmpeg.ProbeAsync(InputFilePath);
+            var info = await _main.FFmpeg.ProbeAsync(path);
+            if (path != InputFilePath) return;
             _detectedAudioCodec = info.AudioCodec ?? "";
         }
         catch
         {
+            if (path != InputFilePath) return;
             // Any probe failure counts as no audio track, so running the job later shows the
             // no-audio warning.
             _detectedAudioCodec = "";

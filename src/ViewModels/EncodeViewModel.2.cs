@@ -162,6 +162,8 @@ public partial class EncodeViewModel : ObservableObject
     partial void OnInputFilePathChanged(string? value)
     {
         _main.NotifyManualInputChange();
+        // The previous file's info must not stand for this one while it loads or if it fails.
+        MediaInfo = null;
         if (value != null)
             _ = LoadMediaInfoAsync(value).ContinueWith(_ => { }, TaskContinuationOptions.OnlyOnFaulted);
     }
@@ -171,7 +173,10 @@ public partial class EncodeViewModel : ObservableObject
         try
         {
             StatusText = Lang.Get("LoadingMediaInfo");
-            MediaInfo = await _main.FFmpeg.ProbeAsync(filePath);
+            var info = await _main.FFmpeg.ProbeAsync(filePath);
+            // A probe that ends after the input changed again is dropped.
+            if (filePath != InputFilePath) return;
+            MediaInfo = info;
             // The recommendation must run before the output path, because the file name embeds
             // BitrateKbps.
             ApplyRecommendation();
@@ -266,9 +271,9 @@ public partial class EncodeViewModel : ObservableObject
         if (codec == "copy")
             return "-c:a copy";
 
-        // Lossless is decided by the source's audio codec, not by the selected one, so it also
-        // decides whether a bitrate or a sample format is emitted.
-        var isLossless = MediaInfo != null && GetAudioReencodeOption(MediaInfo.AudioCodec).IsLossless;
+        // Lossless is decided by the selected codec (flac or PCM), so it also decides whether a
+        // bitrate or a sample format is emitted.
+        var isLossless = GetAudioReencodeOption(codec).IsLossless;
         var sampleRate = SelectedSampleRate ?? "48000";
 
         if (isLossless)
@@ -292,8 +297,9 @@ public partial class EncodeViewModel : ObservableObject
     private async Task ExecuteCommandAsync()
     {
         _cts = new CancellationTokenSource();
-        // Output is propagated only when the encode finishes. Failures and cancellation already
-        // set StatusText in ExecuteAsync, so they are swallowed here.
+        // Output is propagated only when the encode finishes. Failures, cancellation and a probe
+        // that fails again already set StatusText and throw in ExecuteAsync, so they are
+        // swallowed here.
         try
         {
             await ExecuteAsync(_cts.Token);
@@ -317,7 +323,7 @@ public partial class EncodeViewModel : ObservableObject
         // checked again afterwards.
         if (MediaInfo == null)
             await LoadMediaInfoAsync(InputFilePath);
-        if (MediaInfo == null) return;
+        if (MediaInfo == null) throw new InvalidOperationException(StatusText);
 
         // With no encoder selected, the CPU H.264 encoder is used.
         var encoder = SelectedEncoder ?? "libx264";
@@ -349,12 +355,14 @@ public partial class EncodeViewModel : ObservableObject
         {
             // The Progress instance posts callbacks to the context it was created on. p is a
             // percentage, so a 600 s file at p=25 shows 00:02:30.
+            // Taken now: a new input during the run clears MediaInfo.
+            var duration = MediaInfo.Duration;
             var progress = new Progress<double>(p =>
             {
                 _main.ProgressValue = p;
                 StatusText = Lang.Get("EncodingProgress", p,
-                    TimeSpan.FromSeconds(MediaInfo.Duration.TotalSeconds * p / 100).ToString(@"hh\:mm\:ss"),
-                    MediaInfo.Duration.ToString(@"hh\:mm\:ss"));
+                    TimeSpan.FromSeconds(duration.TotalSeconds * p / 100).ToString(@"hh\:mm\:ss"),
+                    duration.ToString(@"hh\:mm\:ss"));
                 _main.StatusText = StatusText;
             });
 

@@ -185,6 +185,8 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
     partial void OnInputFilePathChanged(string? value)
     {
         _main.NotifyManualInputChange();
+        // The previous file's info must not stand for this one while it loads or if it fails.
+        MediaInfo = null;
         // The faulted-only continuation observes any exception, so the fire-and-forget task does
         // not leave it unobserved.
         if (value is not null)
@@ -197,6 +199,8 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
         {
             StatusText = Lang.Get("LoadingMediaInfo");
             var info = await _main.FFmpeg.ProbeAsync(filePath, default);
+            // A probe that ends after the input changed again is dropped.
+            if (filePath != InputFilePath) return;
             MediaInfo = info;
             ApplyRecommendation();
             UpdateOutputPath();
@@ -313,10 +317,9 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
         if (codec == "copy")
             return "-c:a copy";
 
-        // The lossless branch is chosen by the source's audio codec, not by the selected output
-        // codec.
-        var allowLosslessAudio = MediaInfo != null
-            && GetAudioReencodeOption(MediaInfo.AudioCodec).IsLossless;
+        // The lossless branch is chosen by the selected output codec (flac or PCM), so a lossy
+        // encoder never gets a sample format and PCM always follows the bit depth.
+        var allowLosslessAudio = GetAudioReencodeOption(codec).IsLossless;
 
         var sampleRate = SelectedSampleRate ?? "48000";
 
@@ -351,7 +354,7 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
         {
             await ExecuteAsync(_cts.Token);
             // This runs only when ExecuteAsync returns without throwing, which includes its early
-            // returns.
+            // return when no input or output is set.
             _main.PropagateOutput(OutputFilePath, this);
         }
         catch { }
@@ -374,10 +377,11 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
         if (InputFilePath is null || OutputFilePath is null) return;
 
         // If probing has not completed yet, it runs once more here. The encode is skipped if there
-        // is still no MediaInfo.
+        // is still no MediaInfo; the probe has shown its error, and throwing keeps
+        // ExecuteCommandAsync from handing on an output that was never written.
         if (MediaInfo is null)
             await LoadMediaInfoAsync(InputFilePath);
-        if (MediaInfo is null) return;
+        if (MediaInfo is null) throw new InvalidOperationException(StatusText);
 
         var encoder = SelectedEncoder ?? "libx264";
         var settings = new EncodeSettings(
@@ -399,14 +403,16 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
 
         try
         {
+            // Taken now: a new input during the run clears MediaInfo.
+            var duration = MediaInfo.Duration;
             var progress = new Progress<double>(pct =>
             {
                 _main.ProgressValue = pct;
                 // Elapsed time is derived from the percentage: at 25% of a 2-hour source this
                 // shows 00:30:00.
                 StatusText = Lang.Get("EncodingProgress", pct,
-                    TimeSpan.FromSeconds(MediaInfo!.Duration.TotalSeconds * pct / 100.0).ToString(@"hh\:mm\:ss"),
-                    MediaInfo.Duration.ToString(@"hh\:mm\:ss"));
+                    TimeSpan.FromSeconds(duration.TotalSeconds * pct / 100.0).ToString(@"hh\:mm\:ss"),
+                    duration.ToString(@"hh\:mm\:ss"));
                 _main.StatusText = StatusText;
             });
 
