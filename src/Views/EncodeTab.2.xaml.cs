@@ -65,8 +65,11 @@ public partial class EncodeTab : UserControl
         if (cmbFrameRate.Items.Count > 0 && cmbFrameRate.Items[0] is ComboBoxItem fps)
             fps.Content = Lang.Get("Original");
 
-        // Refresh preset names — re-populating re-creates them with Lang.Get
+        // Refresh preset names — re-populating re-creates them with Lang.Get; the user's preset
+        // is selected again (same encoder, same list)
+        var presetIndex = cmbPreset.SelectedIndex;
         PopulatePresets();
+        cmbPreset.SelectedIndex = presetIndex;
 
         // Refresh audio params visibility (uses Lang.Get for mode text)
         UpdateAudioParamsVisibility();

@@ -65,9 +65,11 @@ public partial class EncodeTab : UserControl
         if (cmbFrameRate.Items.Count > 0 && cmbFrameRate.Items[0] is ComboBoxItem fpsItem)
             fpsItem.Content = Lang.Get("Original");
 
-        // Rebuilding the presets relocalizes their notes, but the selection returns to the
-        // recommended preset.
+        // Rebuilding the presets relocalizes their notes; the encoder is the same, so the user's
+        // preset is selected again at its index.
+        var presetIndex = cmbPreset.SelectedIndex;
         PopulatePresets();
+        cmbPreset.SelectedIndex = presetIndex;
         UpdateAudioParamsVisibility();
 
         // Refresh readonly info texts
