@@ -353,10 +353,10 @@ public partial class EncodeViewModel : ObservableObject
 
         try
         {
-            // The Progress instance posts callbacks to the context it was created on. p is a
-            // percentage, so a 600 s file at p=25 shows 00:02:30.
             // Taken now: a new input during the run clears MediaInfo.
             var duration = MediaInfo.Duration;
+            // The Progress instance posts callbacks to the context it was created on. p is a
+            // percentage, so a 600 s file at p=25 shows 00:02:30.
             var progress = new Progress<double>(p =>
             {
                 _main.ProgressValue = p;
@@ -367,7 +367,7 @@ public partial class EncodeViewModel : ObservableObject
             });
 
             await _main.FFmpeg.EncodeAsync(InputFilePath, OutputFilePath, settings,
-                MediaInfo.Duration.TotalSeconds, progress, line => AppendLog(line), ct);
+                duration.TotalSeconds, progress, line => AppendLog(line), ct);
 
             FlushLog();
             StatusText = Lang.Get("EncodeComplete");

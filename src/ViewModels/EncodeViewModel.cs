@@ -418,7 +418,7 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
 
             await _main.FFmpeg.EncodeAsync(
                 InputFilePath, OutputFilePath, settings,
-                MediaInfo.Duration.TotalSeconds, progress,
+                duration.TotalSeconds, progress,
                 AppendLog, ct);
 
             // This final flush shows lines the throttle was still holding.
