@@ -133,7 +133,7 @@ public partial class FFmpegService
         {
             foreach (var stream in streams.EnumerateArray())
             {
-                var codecType = stream.TryGetProperty("codec_type", out var ct2) ? ct2.GetString() : "";
+                var codecType = stream.TryGetProperty("codec_type", out var type) ? type.GetString() : "";
 
                 // Only the first video stream and the first audio stream fill the info. Later
                 // streams are ignored.
@@ -345,7 +345,7 @@ public partial class FFmpegService
     {
         var totalSeconds = await GetDurationAsync(videoPath, ct);
         // PCM 16-bit conversion when WAV is requested; stream copy otherwise
-        var audioCodec = format == "wav" ? "-c:a pcm_s16le" : "-c:a copy";
+        var audioCodec = format == "wav" ? $"-c:a {Pcm16Encoder}" : "-c:a copy";
         // -map 0:a:0 picks the first audio stream. The command fails if the input has none.
         var args = $"-i \"{videoPath}\" -map 0:a:0 -vn {audioCodec} -y \"{outputPath}\"";
 
@@ -458,11 +458,11 @@ public partial class FFmpegService
         var ssArg = kfStart.ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
         // -t takes a duration, not an end time. With keyframes at 12.500 and 30.000, the argument
         // is 17.500.
-        var toArg = (kfEnd - kfStart).ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
+        var tArg = (kfEnd - kfStart).ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
 
         // -ss before -i seeks on the input, so a stream copy starts cleanly on the keyframe found
         // above. -avoid_negative_ts shifts timestamps so the output starts at or after zero.
-        var args = $"-ss {ssArg} -t {toArg} -i \"{inputPath}\" -c copy -avoid_negative_ts 1 -y \"{outputPath}\"";
+        var args = $"-ss {ssArg} -t {tArg} -i \"{inputPath}\" -c copy -avoid_negative_ts 1 -y \"{outputPath}\"";
         var (exitCode, stderr, _) = await RunProcessAsync(_ffmpegPath, args, ct: ct);
 
         if (exitCode != 0)
@@ -568,20 +568,20 @@ public partial class FFmpegService
 
     private async Task<(string, AudioAnalysis)> ProcessTruePeakAsync(
         string inputPath, string outputPath,
-        double targetValue,
+        double targetPeak,
         MediaInfo info, AudioAnalysis analysis,
         IProgress<double>? progress, CancellationToken ct)
     {
         // The gain moves the measured true peak to the target. A target of -1.0 dBFS with a
         // measured peak of -3.5 gives +2.5 dB. This path receives truePeakLimit as its target, and
         // targetValue from ProcessVolumeAsync is not used here.
-        var gainDb = targetValue - analysis.TruePeak;
+        var gainDb = targetPeak - analysis.TruePeak;
 
         // Single pass: apply gain and measure final peak in one go.
-        var truncatedGain = gainDb.ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
+        var gainArg = gainDb.ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
         // Samples are converted to float before the gain, so a positive gain does not clip inside
         // the filter before encoding.
-        var chain = $"aformat=sample_fmts=flt,volume={truncatedGain}dB";
+        var chain = $"aformat=sample_fmts=flt,volume={gainArg}dB";
 
         var afterResult = await RunVolumeEncode(
             inputPath, outputPath, chain, info, progress, ct);
@@ -605,10 +605,10 @@ public partial class FFmpegService
         var pass1Progress = new Progress<double>(p => progress?.Report(p * 0.5)); // 0-50%
 
         var loudnormMeasureArgs = $"loudnorm=I={targetIStr}:TP={targetTPStr}:print_format=json";
-        var ffmpegArgsReaderLog = $"-nostdin -hide_banner -probesize 32768 -analyzeduration 0 " +
+        var analyzeArgs = $"-nostdin -hide_banner -probesize 32768 -analyzeduration 0 " +
             $"-i \"{inputPath}\" -map 0:a:0 -vn -threads {Environment.ProcessorCount} -af \"{loudnormMeasureArgs}\" -f null -";
 
-        var (firstExit, firstStderr, _) = await RunProcessAsync(_ffmpegPath, ffmpegArgsReaderLog,
+        var (firstExit, firstStderr, _) = await RunProcessAsync(_ffmpegPath, analyzeArgs,
             onStdErrLine: line => ReportTimeProgress(line, totalSeconds, pass1Progress), ct: ct);
 
         if (firstExit != 0)
@@ -634,7 +634,7 @@ public partial class FFmpegService
 
         // Pass 2: Apply loudnorm with the measured values + ebur128 measurement.
         // The measurement runs AFTER loudnorm + aresample, so it reflects the final output.
-        var analysisParams = $"aformat=sample_fmts=flt,loudnorm=I={targetIStr}:TP={targetTPStr}:" +
+        var filterPass2 = $"aformat=sample_fmts=flt,loudnorm=I={targetIStr}:TP={targetTPStr}:" +
             $"measured_I={measuredI}:measured_TP={measuredTP}:" +
             $"measured_LRA={measuredLra}:measured_thresh={measuredThresh}:" +
             $"offset={targetOffset},aresample={info.SampleRate}";
@@ -642,7 +642,7 @@ public partial class FFmpegService
         // Pass 2 progress: 50-100%
         var pass2Progress = new Progress<double>(p => progress?.Report(50 + p * 0.5));
 
-        var afterAnalysis = await RunVolumeEncode(inputPath, outputPath, analysisParams, info, pass2Progress, ct);
+        var afterAnalysis = await RunVolumeEncode(inputPath, outputPath, filterPass2, info, pass2Progress, ct);
 
         return (outputPath, afterAnalysis);
     }
@@ -815,7 +815,7 @@ public partial class FFmpegService
         // Resolution is expected as "WIDTHxHEIGHT". Anything other than null or "original" is
         // split on 'x' and used as the two dimensions.
         var isScaled = settings.Resolution is not (null or "original");
-        var srcParts = isScaled ? settings.Resolution!.Split('x') : null;
+        var resParts = isScaled ? settings.Resolution!.Split('x') : null;
 
         // HW scale filters fail on interlaced sources (mpeg2video etc.) → fallback to CPU scale
         var isInterlaced = settings.SourceVideoCodec?.ToLowerInvariant() == "mpeg2video" || settings.Deinterlace;
@@ -828,8 +828,8 @@ public partial class FFmpegService
 
         // Scale filter string (either HW or CPU)
         var scaleStr = isScaled ? (scaleFilter != null
-            ? string.Format(scaleFilter.Value.ScaleTemplate, srcParts![0], srcParts[1])
-            : "scale=" + srcParts![0] + ":" + srcParts[1]) : null;
+            ? string.Format(scaleFilter.Value.ScaleTemplate, resParts![0], resParts[1])
+            : "scale=" + resParts![0] + ":" + resParts[1]) : null;
 
         // Deinterlace filter goes FIRST in chain, before scaling.
         var deinterlaceStr = settings.Deinterlace
@@ -850,26 +850,24 @@ public partial class FFmpegService
         else if (!isScaled)
         {
             // Hardware decode output, no HW scale filters (leave frames on GPU → zero-copy GPU path)
-            var scaleOutFmtOnly = vendor switch
+            hwArgs = vendor switch
             {
                 HwVendor.Nvenc => "-hwaccel cuda -hwaccel_output_format cuda ",
                 HwVendor.Amf => "-hwaccel d3d11va -hwaccel_output_format d3d11 ",
                 HwVendor.Qsv => "-hwaccel qsv -hwaccel_output_format qsv ",
                 _ => "",
             };
-            hwArgs = scaleOutFmtOnly;
         }
         else
         {
             // Hardware decode + CPU scale → frames fetched to system memory
-            var hwDecodeOnlyArgs = vendor switch
+            hwArgs = vendor switch
             {
                 HwVendor.Nvenc => "-hwaccel cuda ",
                 HwVendor.Amf => "-hwaccel d3d11va ",
                 HwVendor.Qsv => "-hwaccel qsv ",
                 _ => "",
             };
-            hwArgs = hwDecodeOnlyArgs;
         }
 
         // Always buffer extra frames for the filter pipeline whenever hardware decoding is used.
@@ -1103,7 +1101,7 @@ public partial class FFmpegService
 
         try
         {
-            // Step 1: Extract each range to a temp segment file
+            // Extract each range to a temp segment file
             var segmentPaths = new List<string>();
             for (int i = 0; i < ranges.Count; i++)
             {
@@ -1117,11 +1115,11 @@ public partial class FFmpegService
                 progress?.Report($"Segment {i + 1}/{ranges.Count}: {Lang.Get("Extracting", SecondsToTime(kfStart), SecondsToTime(kfEnd))}");
 
                 var ssArg = kfStart.ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
-                var toArg = (kfEnd - kfStart).ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
+                var tArg = (kfEnd - kfStart).ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
                 // This uses the same input-seek and duration form as ExtractAsync. Each segment
                 // starts on a keyframe at or before its range start and ends on a keyframe at or
                 // after its range end.
-                var extractArgs = $"-ss {ssArg} -t {toArg} -i \"{inputPath}\" -c copy -avoid_negative_ts 1 -y \"{segPath}\"";
+                var extractArgs = $"-ss {ssArg} -t {tArg} -i \"{inputPath}\" -c copy -avoid_negative_ts 1 -y \"{segPath}\"";
 
                 var (extractExit, extractStderr, _) = await RunProcessAsync(_ffmpegPath, extractArgs, ct: ct);
                 if (extractExit != 0)
@@ -1138,7 +1136,7 @@ public partial class FFmpegService
                 return outputPath;
             }
 
-            // Step 2: Get duration of each segment for chapter timing
+            // Get duration of each segment for chapter timing
             var durations = new List<double>();
             for (int i = 0; i < segmentPaths.Count; i++)
             {
@@ -1146,7 +1144,7 @@ public partial class FFmpegService
                 durations.Add(dur);
             }
 
-            // Step 3: Create concat list file
+            // Create concat list file
             var concatFile = Path.Combine(tempDir, "concat_list.txt");
             var lines = segmentPaths.Select(p => $"file '{p.Replace("\\", "/").Replace("'", "'\\''")}'");
             await File.WriteAllLinesAsync(concatFile, lines, ct);

@@ -141,7 +141,7 @@ public partial class FFmpegService
         {
             foreach (var stream in streams.EnumerateArray())
             {
-                var codecType = stream.TryGetProperty("codec_type", out var ct2) ? ct2.GetString() : "";
+                var codecType = stream.TryGetProperty("codec_type", out var type) ? type.GetString() : "";
 
                 // Only the first video stream and the first audio stream are recorded. Every
                 // subtitle stream sets one of the two flags.
@@ -435,7 +435,7 @@ public partial class FFmpegService
         // Only the exact string "wav" re-encodes, to 16-bit PCM. Any other format copies the first
         // audio stream, so the output extension must suit the source codec, such as one from
         // AudioExtensionForCodec.
-        string codecArgs = format == "wav" ? "-c:a pcm_s16le" : CopyAudioArgs;
+        string codecArgs = format == "wav" ? $"-c:a {Pcm16Encoder}" : CopyAudioArgs;
         var args = $"-i \"{videoPath}\" -map 0:a:0 -vn {codecArgs} -y \"{outputPath}\"";
         var (exitCode, stdErr, _) = await RunProcessAsync(_ffmpegPath, args, line =>
         {
@@ -456,12 +456,12 @@ public partial class FFmpegService
         foreach (int windowSeconds in new[] { 20, 60, 180 })
         {
             double start = Math.Max(0, targetSeconds - windowSeconds);
-            var start2 = (start + offset).ToString("F3", CultureInfo.InvariantCulture);
+            var startArg = (start + offset).ToString("F3", CultureInfo.InvariantCulture);
             // The 1 ms pad keeps a keyframe that sits exactly on the target inside the interval,
             // even though both bounds are rounded to three decimals.
-            var end = (targetSeconds + offset + 0.001).ToString("F3", CultureInfo.InvariantCulture);
+            var endArg = (targetSeconds + offset + 0.001).ToString("F3", CultureInfo.InvariantCulture);
             var args = $"-v quiet -select_streams v:0 -skip_frame nokey -show_entries frame=best_effort_timestamp_time " +
-                       $"-of csv=p=0 -read_intervals {start2}%{end} \"{filePath}\"";
+                       $"-of csv=p=0 -read_intervals {startArg}%{endArg} \"{filePath}\"";
             var (_, _, stdout) = await RunProcessAsync(_ffprobePath, args, ct: ct);
 
             var times = ParseKeyframeTimes(stdout, offset);
@@ -485,10 +485,10 @@ public partial class FFmpegService
             double start = targetSeconds;
             double end = Math.Min(targetSeconds + windowSeconds, duration);
 
-            var start2 = (start + offset).ToString("F3", CultureInfo.InvariantCulture);
-            var end2 = (end + offset).ToString("F3", CultureInfo.InvariantCulture);
+            var startArg = (start + offset).ToString("F3", CultureInfo.InvariantCulture);
+            var endArg = (end + offset).ToString("F3", CultureInfo.InvariantCulture);
             var args = $"-v quiet -select_streams v:0 -skip_frame nokey -show_entries frame=best_effort_timestamp_time " +
-                       $"-of csv=p=0 -read_intervals {start2}%{end2} \"{filePath}\"";
+                       $"-of csv=p=0 -read_intervals {startArg}%{endArg} \"{filePath}\"";
             var (_, _, stdout) = await RunProcessAsync(_ffprobePath, args, ct: ct);
 
             var times = ParseKeyframeTimes(stdout, offset);
@@ -554,8 +554,6 @@ public partial class FFmpegService
 
     public async Task<AudioAnalysis> AnalyzeAsync(string filePath, IProgress<string>? progress = null, CancellationToken ct = default)
     {
-        var analysis = new AudioAnalysis();
-
         progress?.Report(Lang.Get("Analyzing"));
 
         // -vn keeps the video decoder idle (the ebur128 null-output pass is pure audio analysis) and
@@ -570,7 +568,7 @@ public partial class FFmpegService
         if (exitCode != 0)
             throw new InvalidOperationException($"Analysis failed: {GetLastLines(stdErr, 3)}");
 
-        analysis = ParseEbur128Summary(stdErr);
+        var analysis = ParseEbur128Summary(stdErr);
 
         progress?.Report(Lang.Get("AnalyzeComplete"));
         return analysis;
@@ -624,21 +622,21 @@ public partial class FFmpegService
         return analysis;
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"I:\s+(-?\d+\.?\d*)\s+LUFS")]
-    private static partial System.Text.RegularExpressions.Regex LufsRegex();
+    [GeneratedRegex(@"I:\s+(-?\d+\.?\d*)\s+LUFS")]
+    private static partial Regex LufsRegex();
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"LRA:\s+(-?\d+\.?\d*)\s+LU")]
-    private static partial System.Text.RegularExpressions.Regex LraRegex();
+    [GeneratedRegex(@"LRA:\s+(-?\d+\.?\d*)\s+LU")]
+    private static partial Regex LraRegex();
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"Peak:\s+(-?\d+\.?\d*)\s+dBFS")]
-    private static partial System.Text.RegularExpressions.Regex PeakRegex();
+    [GeneratedRegex(@"Peak:\s+(-?\d+\.?\d*)\s+dBFS")]
+    private static partial Regex PeakRegex();
 
     /// <summary>
     /// The pattern needs exactly two hour digits and a two-digit fraction. Lines whose time is N/A
     /// or negative don't match and report nothing.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"time=(\d{2}):(\d{2}):(\d{2})\.(\d{2})")]
-    private static partial System.Text.RegularExpressions.Regex TimeProgressRegex();
+    [GeneratedRegex(@"time=(\d{2}):(\d{2}):(\d{2})\.(\d{2})")]
+    private static partial Regex TimeProgressRegex();
 
     // ==================== Audio Volume Processing ====================
 
@@ -663,13 +661,13 @@ public partial class FFmpegService
     private async Task<(string outputPath, AudioAnalysis analysis)> ProcessTruePeakAsync(
         string inputPath,
         string outputPath,
-        double targetValue,
+        double targetPeak,
         MediaInfo info,
         AudioAnalysis analysis,
         IProgress<double>? progress,
         CancellationToken ct)
     {
-        double gainDb = targetValue - analysis.TruePeak;
+        double gainDb = targetPeak - analysis.TruePeak;
         // Gain is the distance from the measured true peak to the target. A target of -1.0 with a
         // measured -3.5 gives +2.5 dB, and a louder peak gives a negative gain. aformat converts
         // to float first, so the gain is applied to float samples.
@@ -862,7 +860,7 @@ public partial class FFmpegService
             // matching the templates in VendorScaleFilters.
             string scaleArgs = filterName == "scale_cuda" ? $"{filterName}=128:128" : $"{filterName}=w=128:h=128";
             var args = $"{hwAccelArgs} -i \"{inputPath}\" -frames:v 1 -vf {scaleArgs} -f null NUL";
-            var psi = new System.Diagnostics.ProcessStartInfo
+            var psi = new ProcessStartInfo
             {
                 FileName = _ffmpegPath,
                 Arguments = args,
@@ -871,7 +869,7 @@ public partial class FFmpegService
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
-            using var process = System.Diagnostics.Process.Start(psi);
+            using var process = Process.Start(psi);
             if (process == null) return false;
             var stdoutTask = process.StandardOutput.ReadToEndAsync();
             var stderrTask = process.StandardError.ReadToEndAsync();
@@ -895,7 +893,7 @@ public partial class FFmpegService
             // One second of a synthetic 256x256 source is encoded, and the result is judged by the
             // exit code alone.
             var args = $"-f lavfi -i nullsrc=s=256x256:d=1 -t 1 -c:v {encoderName} -b:v 1000k -f null NUL";
-            var psi = new System.Diagnostics.ProcessStartInfo
+            var psi = new ProcessStartInfo
             {
                 FileName = _ffmpegPath,
                 Arguments = args,
@@ -904,7 +902,7 @@ public partial class FFmpegService
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
-            using var process = System.Diagnostics.Process.Start(psi);
+            using var process = Process.Start(psi);
             if (process == null) return false;
             var stdoutTask = process.StandardOutput.ReadToEndAsync();
             var stderrTask = process.StandardError.ReadToEndAsync();
@@ -1113,7 +1111,7 @@ public partial class FFmpegService
         var metaFile = Path.Combine(Path.GetTempPath(), $"videoforge_chapters_{Environment.ProcessId}.txt");
         // The temp name keeps the extension, so movie.mp4 becomes movie.mp4.tmp.mp4 and ffmpeg
         // writes the same container.
-        var outputPath = inputPath + ".tmp" + Path.GetExtension(inputPath);
+        var tempOutput = inputPath + ".tmp" + Path.GetExtension(inputPath);
 
         try
         {
@@ -1133,7 +1131,7 @@ public partial class FFmpegService
                 long endMs = i + 1 < sorted.Count ? (long)sorted[i + 1].Time.TotalMilliseconds : durationMs;
 
                 sb.AppendLine("[CHAPTER]");
-                sb.AppendLine($"TIMEBASE=1/1000");
+                sb.AppendLine("TIMEBASE=1/1000");
                 sb.AppendLine($"START={startMs}");
                 sb.AppendLine($"END={endMs}");
                 // FFmetadata takes '=', ';', '#', '\' and line breaks in a value only behind a backslash.
@@ -1146,7 +1144,7 @@ public partial class FFmpegService
 
             // Remux with new chapters
             // Every stream and the file's own tags are kept; only the chapters come from the metadata file.
-            var args = $"-i \"{inputPath}\" -i \"{metaFile}\" -map 0 -map_metadata 0 -map_chapters 1 -c copy -y \"{outputPath}\"";
+            var args = $"-i \"{inputPath}\" -i \"{metaFile}\" -map 0 -map_metadata 0 -map_chapters 1 -c copy -y \"{tempOutput}\"";
             var (exitCode, stdErr, _) = await RunProcessAsync(_ffmpegPath, args, ct: ct);
 
             if (exitCode != 0)
@@ -1155,33 +1153,33 @@ public partial class FFmpegService
             // The original is deleted only after the remux succeeds. After the move, the cleanup
             // below finds nothing to delete.
             File.Delete(inputPath);
-            File.Move(outputPath, inputPath);
+            File.Move(tempOutput, inputPath);
         }
         finally
         {
             try { File.Delete(metaFile); } catch { }
-            try { File.Delete(outputPath); } catch { }
+            try { File.Delete(tempOutput); } catch { }
         }
     }
 
     public async Task RemoveChaptersAsync(string inputPath, CancellationToken ct = default)
     {
-        var outputPath = inputPath + ".tmp" + Path.GetExtension(inputPath);
+        var tempOutput = inputPath + ".tmp" + Path.GetExtension(inputPath);
 
         try
         {
-            var args = $"-i \"{inputPath}\" -map 0 -map_chapters -1 -c copy -y \"{outputPath}\"";
+            var args = $"-i \"{inputPath}\" -map 0 -map_chapters -1 -c copy -y \"{tempOutput}\"";
             var (exitCode, stdErr, _) = await RunProcessAsync(_ffmpegPath, args, ct: ct);
 
             if (exitCode != 0)
                 throw new InvalidOperationException($"Remove chapters failed: {GetLastLines(stdErr, 3)}");
 
             File.Delete(inputPath);
-            File.Move(outputPath, inputPath);
+            File.Move(tempOutput, inputPath);
         }
         finally
         {
-            try { File.Delete(outputPath); } catch { }
+            try { File.Delete(tempOutput); } catch { }
         }
     }
 
@@ -1220,7 +1218,7 @@ public partial class FFmpegService
 
         try
         {
-            // Step 1: Extract each range to temp file
+            // Extract each range to temp file
             var segmentPaths = new List<string>();
             for (int i = 0; i < ranges.Count; i++)
             {
@@ -1245,7 +1243,7 @@ public partial class FFmpegService
                 segmentPaths.Add(segPath);
             }
 
-            // Step 2: Merge segments
+            // Merge segments
             if (segmentPaths.Count == 1 && !addChapters && Path.GetExtension(segmentPaths[0]).Equals(Path.GetExtension(outputPath), StringComparison.OrdinalIgnoreCase))
             {
                 // A single segment with no chapters and a matching extension is copied rather than
@@ -1271,7 +1269,7 @@ public partial class FFmpegService
 
             string subtitleArgs = await GetSubtitleArgsAsync(outputPath, segmentPaths[0], ct);
 
-            // Step 3: Build chapter metadata if needed
+            // Build chapter metadata if needed
             if (addChapters && IsChapterSupportedFormat(ext))
             {
                 // Chapter support is judged by the input's extension. For other containers, the
@@ -1283,19 +1281,19 @@ public partial class FFmpegService
                 // Chapters follow the measured segment lengths, which include the keyframe
                 // widening, rather than the requested ranges. Segments of 12.5 s and 30 s give
                 // 0–12500 and 12500–42500 ms.
-                double cumulativeMs = 0;
+                double cumulativeSeconds = 0;
                 for (int i = 0; i < durations.Count; i++)
                 {
-                    long startMs = (long)(cumulativeMs * 1000);
-                    long endMs = (long)((cumulativeMs + durations[i]) * 1000);
+                    long startMs = (long)(cumulativeSeconds * 1000);
+                    long endMs = (long)((cumulativeSeconds + durations[i]) * 1000);
 
                     sb.AppendLine("[CHAPTER]");
-                    sb.AppendLine($"TIMEBASE=1/1000");
+                    sb.AppendLine("TIMEBASE=1/1000");
                     sb.AppendLine($"START={startMs}");
                     sb.AppendLine($"END={endMs}");
                     sb.AppendLine($"title=Chapter {i + 1:D2}");
 
-                    cumulativeMs += durations[i];
+                    cumulativeSeconds += durations[i];
                 }
 
                 await File.WriteAllTextAsync(metaFile, sb.ToString(), new UTF8Encoding(false), ct);
