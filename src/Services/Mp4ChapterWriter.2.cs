@@ -77,12 +77,12 @@ public static class Mp4ChapterWriter
         {
             // This converts the chapter time into movie timescale units. For example, 90.5 s at
             // timescale 600 becomes 54300. Each duration is the next start minus this start.
-            long startMs = (long)(sortedChaps[i].Time.TotalMilliseconds * timescale / 1000.0);
+            long startTs = (long)(sortedChaps[i].Time.TotalMilliseconds * timescale / 1000.0);
             // The last chapter runs to the movie duration from mvhd.
-            long endMs = i + 1 < sortedChaps.Count
+            long endTs = i + 1 < sortedChaps.Count
                 ? (long)(sortedChaps[i + 1].Time.TotalMilliseconds * timescale / 1000.0)
                 : durationTs;
-            chapDurations.Add(endMs - startMs);
+            chapDurations.Add(endTs - startTs);
         }
 
         // A new chapter trak takes the next free track ID, and mvhd's next_track_ID (its last
@@ -213,22 +213,22 @@ public static class Mp4ChapterWriter
         // This body excludes version/flags, which MakeFullBox prepends. The offsets are: trackID
         // 8, duration 16, matrix 36..71. 0x00010000 is 1.0 in 16.16 fixed point, and 0x40000000 is
         // 1.0 in 2.30. Width and height stay zero.
-        var dummyTkhd = new byte[80];
-        WriteBE32(dummyTkhd, 8, trackId);         // track ID
+        var tkhdBody = new byte[80];
+        WriteBE32(tkhdBody, 8, trackId);          // track ID
         // The version-0 duration field is 32 bits, so longer durations are clamped.
-        WriteBE32(dummyTkhd, 16, (int)Math.Min(trackDurationTs, int.MaxValue));
-        WriteBE32(dummyTkhd, 36, 0x00010000);     // matrix a 1.0
-        WriteBE32(dummyTkhd, 52, 0x00010000);     // matrix d 1.0
-        WriteBE32(dummyTkhd, 68, 0x40000000);     // matrix w
-        var newTkhd = MakeFullBox("tkhd", 0, 2, dummyTkhd); // flags=2 (track in movie)
+        WriteBE32(tkhdBody, 16, (int)Math.Min(trackDurationTs, int.MaxValue));
+        WriteBE32(tkhdBody, 36, 0x00010000);      // matrix a 1.0
+        WriteBE32(tkhdBody, 52, 0x00010000);      // matrix d 1.0
+        WriteBE32(tkhdBody, 68, 0x40000000);      // matrix w
+        var newTkhd = MakeFullBox("tkhd", 0, 2, tkhdBody); // flags=2 (track in movie)
 
         // The mdhd version-0 body holds timescale at 8, duration at 12 and the packed language
         // code at 16.
-        var mdiaData = new byte[20];
-        WriteBE32(mdiaData, 8, timescale);
-        WriteBE32(mdiaData, 12, (int)Math.Min(trackDurationTs * timescale / movieTimescale, int.MaxValue));
-        WriteBE16(mdiaData, 16, 0x55c4);          // language "und"
-        var newMdhd = MakeFullBox("mdhd", 0, 0, mdiaData);
+        var mdhdData = new byte[20];
+        WriteBE32(mdhdData, 8, timescale);
+        WriteBE32(mdhdData, 12, (int)Math.Min(trackDurationTs * timescale / movieTimescale, int.MaxValue));
+        WriteBE16(mdhdData, 16, 0x55c4);          // language "und"
+        var newMdhd = MakeFullBox("mdhd", 0, 0, mdhdData);
 
         // Handler type "text" + name "ChapterHandler".
         var nameBytes = System.Text.Encoding.ASCII.GetBytes("ChapterHandler\0");
@@ -243,8 +243,8 @@ public static class Mp4ChapterWriter
         var newStbl = BuildStbl(oldStsd, samples, durations, chunkOffset);
 
         // A text track carries a null media header.
-        byte[] newHmin = MakeFullBox("nmhd", 0, 0, Array.Empty<byte>());
-        var newMinf = MakeBox("minf", Concat(newHmin, oldDinf, newStbl));
+        byte[] newNmhd = MakeFullBox("nmhd", 0, 0, Array.Empty<byte>());
+        var newMinf = MakeBox("minf", Concat(newNmhd, oldDinf, newStbl));
 
         var newMdia = MakeBox("mdia", Concat(newMdhd, newHdlr, newMinf));
         return MakeBox("trak", Concat(newTkhd, newMdia));
@@ -280,21 +280,21 @@ public static class Mp4ChapterWriter
 
         // size, 'text', 6 reserved bytes, data reference index 1 (the dref's one entry), then 43
         // bytes of text description left zero.
-        var textSample = new byte[59];
-        WriteBE32(textSample, 0, 59);
-        Array.Copy(System.Text.Encoding.ASCII.GetBytes("text"), 0, textSample, 4, 4);
-        WriteBE16(textSample, 14, 1);
+        var textSampleEntry = new byte[59];
+        WriteBE32(textSampleEntry, 0, 59);
+        Array.Copy(System.Text.Encoding.ASCII.GetBytes("text"), 0, textSampleEntry, 4, 4);
+        WriteBE16(textSampleEntry, 14, 1);
         var entryCount = new byte[4];
         WriteBE32(entryCount, 0, 1);
-        var stsd = MakeFullBox("stsd", 0, 0, Concat(entryCount, textSample));
+        var stsd = MakeFullBox("stsd", 0, 0, Concat(entryCount, textSampleEntry));
 
         var stbl = BuildStbl(stsd, samples, durations, chunkOffset);
 
-        byte[] newHmin = MakeFullBox("nmhd", 0, 0, Array.Empty<byte>());
+        byte[] newNmhd = MakeFullBox("nmhd", 0, 0, Array.Empty<byte>());
         byte[] dref = MakeFullBox("dref", 0, 0, Concat(new byte[] { 0, 0, 0, 1 },
             MakeFullBox("url ", 0, 1, Array.Empty<byte>())));
         var dinf = MakeBox("dinf", dref);
-        var minfBoxes = Concat(newHmin, dinf, stbl);
+        var minfBoxes = Concat(newNmhd, dinf, stbl);
         var minf = MakeBox("minf", minfBoxes);
 
         var mdia = MakeBox("mdia", Concat(newMdhd, newHdlr, minf));
@@ -443,7 +443,7 @@ public static class Mp4ChapterWriter
         return (ReadBE32(data, 28), ReadBE64(data, 32));
     }
 
-    private static (long mdatOffset, long mdatSize, int mdatHeaderSize, long moovOffset, byte[]? moov)
+    private static (long mdatOffset, long mdatSize, int mdatHeaderSize, long moovOffset, byte[]? moovData)
         ParseTopLevel(FileStream fs)
     {
         long mdatOffset = -1, mdatSize = 0;
@@ -594,7 +594,7 @@ public static class Mp4ChapterWriter
     private static byte[] Concat(params byte[][] arrays)
     {
         // Null arrays are skipped in both the length total and the copy.
-        var total = arrays.Where(a => a is not null).Sum(a => a!.Length);
+        var total = arrays.Where(a => a is not null).Sum(a => a.Length);
         var buf = new byte[total];
         int p = 0;
         foreach (var a in arrays)

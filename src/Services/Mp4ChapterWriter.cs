@@ -23,7 +23,7 @@ public static class Mp4ChapterWriter
     {
         using var fs = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
         
-        // 1. Parse top-level boxes
+        // Parse top-level boxes
         var (mdatStart, mdatSize, mdatHeaderSize, moovStart, moovData) = ParseTopLevel(fs);
         if (moovData == null || moovStart < 0)
             throw new InvalidOperationException("moov atom not found");
@@ -32,25 +32,25 @@ public static class Mp4ChapterWriter
         if (mdatStart < 0 || mdatStart + mdatSize != moovStart)
             throw new InvalidOperationException("moov atom must directly follow mdat");
 
-        // 2. Parse moov sub-boxes
-        var moovBoxes = ParseBoxes(moovData!, 8); // skip 'moov' + size
+        // Parse moov sub-boxes
+        var moovBoxes = ParseBoxes(moovData, 8); // skip 'moov' + size
 
-        // 3. Get timescale and duration from mvhd
+        // Get timescale and duration from mvhd
         var mvhdBox = moovBoxes.First(b => b.Type == "mvhd").Data;
         // A new chapter track uses this movie timescale in its mdhd, so its sample durations in
         // ticks must use the same timescale; a reused one scales them to its own.
         var (timescale, durationTs) = ParseMvhd(mvhdBox);
 
-        // 4. Find the existing chapter track if any: a text track that a tref.chap points to.
-        //    Other text tracks are subtitles and stay as they are.
+        // Find the existing chapter track if any: a text track that a tref.chap points to.
+        // Other text tracks are subtitles and stay as they are.
         var chapRefIds = moovBoxes.Where(b => b.Type == "trak").SelectMany(b => ParseBoxes(b.Data, 8).Where(t => t.Type == "tref"))
             .SelectMany(t => ParseBoxes(t.Data, 8).Where(r => r.Type == "chap"))
             .SelectMany(r => Enumerable.Range(0, (r.Data.Length - 8) / 4).Select(i => ReadBE32(r.Data, 8 + 4 * i))).ToHashSet();
         var existingTextTrak = moovBoxes.FirstOrDefault(b =>
             b.Type == "trak" && GetHandler(b.Data) == "text" && chapRefIds.Contains(GetTrackId(b.Data)));
 
-        // 5. Build chapter samples
-        //    Each sample: [2-byte len][UTF-8 title]
+        // Build chapter samples
+        // Each sample: [2-byte len][UTF-8 title]
         var sampleEntries = new List<byte[]>();
         // Samples are laid end to end from 0, so a first chapter later than 0 gets an untitled
         // sample before it. Sample i and duration i describe sortedChapters[i].
@@ -69,7 +69,7 @@ public static class Mp4ChapterWriter
             sampleEntries.Add(sample);
         }
 
-        // 6. Build the chapter sample payload, written where the old moov starts
+        // Build the chapter sample payload, written where the old moov starts
         var chapterMdatPayload = sampleEntries.SelectMany(s => s).ToArray();
         // The payload is written at the old moov offset, so that absolute position is the single
         // chunk offset recorded in stco or co64.
@@ -90,8 +90,8 @@ public static class Mp4ChapterWriter
             sampleDurations.Add(sEnd - sStart);
         }
 
-        // 7. Build chapter trak box, reusing the existing chapter track if present. A new one takes
-        //    the next free track id, and mvhd's next_track_ID (its last field) moves past it.
+        // Build chapter trak box, reusing the existing chapter track if present. A new one takes
+        // the next free track id, and mvhd's next_track_ID (its last field) moves past it.
         var chapTrackId = moovBoxes.Where(b => b.Type == "trak").Max(b => GetTrackId(b.Data)) + 1;
         if (existingTextTrak == null)
             WriteBE32(mvhdBox, mvhdBox.Length - 4, chapTrackId + 1);
@@ -99,7 +99,7 @@ public static class Mp4ChapterWriter
             ? BuildChapTrakFromExisting(existingTextTrak.Data, timescale, sampleEntries, sampleDurations, chapterChunkOffset)
             : BuildNewChapTrak(chapTrackId, timescale, durationTs, sampleEntries, sampleDurations, chapterChunkOffset);
 
-        // 8. Rebuild moov with trak replaced (or added)
+        // Rebuild moov with trak replaced (or added)
         var newMoovChildren = new List<byte>();
         foreach (var box in moovBoxes)
         {
@@ -139,10 +139,10 @@ public static class Mp4ChapterWriter
         var newMoovBody = newMoovChildren.ToArray();
         var newMoovData = MakeBox("moov", newMoovBody);
 
-        // 9. New mdat size including the chapter payload
+        // New mdat size including the chapter payload
         var newMdatSize = mdatSize + chapterMdatPayload.Length;
 
-        // 10. Update the mdat size in its header
+        // Update the mdat size in its header
         if (mdatHeaderSize == 16)
         {
             // Extended mdat — size at offset +8, 8 bytes
@@ -163,8 +163,8 @@ public static class Mp4ChapterWriter
             WriteBE32(fs, (int)newMdatSize);
         }
 
-        // 11. Seek to the old moov and write chapter payload + new moov, then the boxes that
-        //     followed the old moov (free, uuid, meta), which hold no sample data
+        // Seek to the old moov and write chapter payload + new moov, then the boxes that
+        // followed the old moov (free, uuid, meta), which hold no sample data
         fs.Seek(moovStart + moovData.Length, SeekOrigin.Begin);
         var tail = new byte[fs.Length - fs.Position];
         fs.ReadExactly(tail);
@@ -211,14 +211,14 @@ public static class Mp4ChapterWriter
         if (trackId <= 0) trackId = 3;
 
         var oldMdia = ParseBoxes(oldBoxes.First(b => b.Type == "mdia").Data, 8);
-        var mdhdOld = oldMdia.First(b => b.Type == "mdhd").Data;
+        var oldMdhd = oldMdia.First(b => b.Type == "mdhd").Data;
         var oldMinf = ParseBoxes(oldMdia.First(b => b.Type == "minf").Data, 8);
         var dinfBox = oldMinf.First(b => b.Type == "dinf").Data;
         var oldStbl = ParseBoxes(oldMinf.First(b => b.Type == "stbl").Data, 8);
         var oldStsd = oldStbl.First(b => b.Type == "stsd").Data;
         // The mdhd timescale is at 20 in version 0 and at 28 in version 1, after the creation and
         // modification times.
-        int oldTs = mdhdOld[8] == 0 ? ReadBE32(mdhdOld, 20) : ReadBE32(mdhdOld, 28);
+        int oldTs = oldMdhd[8] == 0 ? ReadBE32(oldMdhd, 20) : ReadBE32(oldMdhd, 28);
         // The durations come in movie ticks; under the kept media timescale (say 1000 against a
         // movie's 600) they are scaled to it.
         durations = durations.Select(d => d * oldTs / movieTimescale).ToList();
@@ -504,9 +504,9 @@ public static class Mp4ChapterWriter
             // Size 1 means a 64-bit largesize follows the type, making the header 16 bytes.
             if (rawSize == 1)
             {
-                var exFirst = new byte[8];
-                fs.ReadExactly(exFirst, 0, 8);
-                rawSize = ReadBE64(exFirst, 0);
+                var largeSize = new byte[8];
+                fs.ReadExactly(largeSize, 0, 8);
+                rawSize = ReadBE64(largeSize, 0);
                 headerSize = 16;
             }
 
