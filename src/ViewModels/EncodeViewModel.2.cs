@@ -337,9 +337,9 @@ public partial class EncodeViewModel : ObservableObject
             Resolution: SelectedResolution,
             FrameRate: SelectedFrameRate,
             Threads: SelectedThreads ?? MaxThreads.ToString(),
-            IsHardware: isHw,
+            UseHwAccel: isHw,
             AudioArgs: BuildAudioArgs(),
-            SourceCodec: MediaInfo.VideoCodec,
+            SourceVideoCodec: MediaInfo.VideoCodec,
             Deinterlace: Deinterlace
         );
 

@@ -19,17 +19,17 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
     {
         ["h264"] =
         [
-            ("h264_nvenc", "h264_nvenc", "NVENC (NVIDIA)", "NVENC (NVIDIA)"),
-            ("h264_amf",   "h264_amf",   "AMF (AMD)",      "AMF (AMD)"),
-            ("h264_qsv",   "h264_qsv",   "QSV (Intel)",    "QSV (Intel)"),
-            ("libx264",    "libx264",    "CPU (libx264)",  "CPU"),
+            ("h264_nvenc", "h264_nvenc", DeviceNvenc,     DeviceNvenc),
+            ("h264_amf",   "h264_amf",   DeviceAmf,       DeviceAmf),
+            ("h264_qsv",   "h264_qsv",   DeviceQsv,       DeviceQsv),
+            ("libx264",    "libx264",    "CPU (libx264)", DeviceCpu),
         ],
         ["hevc"] =
         [
-            ("hevc_nvenc", "hevc_nvenc", "NVENC (NVIDIA)", "NVENC (NVIDIA)"),
-            ("hevc_amf",   "hevc_amf",   "AMF (AMD)",      "AMF (AMD)"),
-            ("hevc_qsv",   "hevc_qsv",   "QSV (Intel)",    "QSV (Intel)"),
-            ("libx265",    "libx265",    "CPU (libx265)",  "CPU"),
+            ("hevc_nvenc", "hevc_nvenc", DeviceNvenc,     DeviceNvenc),
+            ("hevc_amf",   "hevc_amf",   DeviceAmf,       DeviceAmf),
+            ("hevc_qsv",   "hevc_qsv",   DeviceQsv,       DeviceQsv),
+            ("libx265",    "libx265",    "CPU (libx265)", DeviceCpu),
         ]
     };
 
@@ -38,7 +38,7 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
     private const string DeviceQsv = "QSV (Intel)";
     private const string DeviceCpu = "CPU";
 
-    public static readonly Dictionary<string, (string Key, string Labelkey)[]> EncoderPresets = new()
+    public static readonly Dictionary<string, (string Key, string LabelKey)[]> EncoderPresets = new()
     {
         ["h264_nvenc"] = [("p1", "PresetFastest"), ("p2", ""), ("p3", ""), ("p4", "PresetStandard"), ("p5", ""), ("p6", ""), ("p7", "PresetBestQuality")],
         ["hevc_nvenc"] = [("p1", "PresetFastest"), ("p2", ""), ("p3", ""), ("p4", "PresetStandard"), ("p5", ""), ("p6", ""), ("p7", "PresetBestQuality")],
@@ -73,7 +73,7 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
         };
     }
 
-    public static readonly (string Key, string Labelkey)[] Resolutions =
+    public static readonly (string Key, string Label)[] Resolutions =
     [
         ("original", "Original"),
         ("3840x2160", "3840x2160 (4K)"),
@@ -83,7 +83,7 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
         ("854x480",  "854x480 (480p)"),
     ];
 
-    public static readonly (string Key, string Labelkey)[] FrameRates =
+    public static readonly (string Key, string Label)[] FrameRates =
     [
         ("original",  "Original"),
         ("60",        "60 fps"),
@@ -137,7 +137,7 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
     private readonly MainViewModel _main;
 
 
-    public Dictionary<string, List<(string Device, string Label)>> AvailableEncoders { get; } = [];
+    public Dictionary<string, List<(string Encoder, string Label)>> AvailableEncoders { get; } = [];
 
     [ObservableProperty] private string? _inputFilePath;
     [ObservableProperty] private string? _outputFilePath;
@@ -198,7 +198,7 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
         try
         {
             StatusText = Lang.Get("LoadingMediaInfo");
-            var info = await _main.FFmpeg.ProbeAsync(filePath, default);
+            var info = await _main.FFmpeg.ProbeAsync(filePath);
             // A probe that ends after the input changed again is dropped.
             if (filePath != InputFilePath) return;
             MediaInfo = info;
@@ -266,7 +266,7 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
         // overwrite newer results.
         var generation = ++_detectionGeneration;
         StatusText = Lang.Get("DetectingEncoders");
-        var allTests = new List<(string Codec, string Device, string Label, string Group, Task<bool> Task)>();
+        var allTests = new List<(string Codec, string Encoder, string Label, string Group, Task<bool> Task)>();
 
         foreach (var (codec, candidates) in CodecEncoders)
             foreach (var (encoder, label, deviceLabel, deviceGroup) in candidates)
@@ -281,7 +281,7 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
         AvailableEncoders.Clear();
         _detectedDevices.Clear();
 
-        foreach (var (codec, device, label, deviceGroup, task) in allTests)
+        foreach (var (codec, encoder, label, deviceGroup, task) in allTests)
         {
             // Only encoders whose test passed are listed. A codec with no working encoder gets no
             // key in AvailableEncoders at all.
@@ -289,7 +289,7 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
 
             if (!AvailableEncoders.ContainsKey(codec))
                 AvailableEncoders[codec] = [];
-            AvailableEncoders[codec].Add((device, label));
+            AvailableEncoders[codec].Add((encoder, label));
 
             // A device group is listed once even when it serves both codecs, e.g. "CPU" for
             // libx264 and libx265.
@@ -319,11 +319,11 @@ public partial class EncodeViewModel : ObservableObject, IProcessingTab
 
         // The lossless branch is chosen by the selected output codec (flac or PCM), so a lossy
         // encoder never gets a sample format and PCM always follows the bit depth.
-        var allowLosslessAudio = GetAudioReencodeOption(codec).IsLossless;
+        var isLossless = GetAudioReencodeOption(codec).IsLossless;
 
         var sampleRate = SelectedSampleRate ?? "48000";
 
-        if (allowLosslessAudio)
+        if (isLossless)
         {
             var bitDepth = SelectedBitDepth ?? "s16";
             var actualCodec = codec;

@@ -62,8 +62,8 @@ public partial class EncodeTab : UserControl
         // Refresh static UI text
         if (cmbResolution.Items.Count > 0 && cmbResolution.Items[0] is ComboBoxItem resItem)
             resItem.Content = Lang.Get("Original");
-        if (cmbFrameRate.Items.Count > 0 && cmbFrameRate.Items[0] is ComboBoxItem fps)
-            fps.Content = Lang.Get("Original");
+        if (cmbFrameRate.Items.Count > 0 && cmbFrameRate.Items[0] is ComboBoxItem fpsItem)
+            fpsItem.Content = Lang.Get("Original");
 
         // Refresh preset names — re-populating re-creates them with Lang.Get; the user's preset
         // is selected again (same encoder, same list)
@@ -272,7 +272,7 @@ public partial class EncodeTab : UserControl
     }
 
     /// <summary>
-    /// Selects the codec whose keywords match the source codec name. Falls back to "hevc", then to
+    /// Selects the codec whose source codecs match the source codec name. Falls back to "hevc", then to
     /// the first entry.
     /// </summary>
     private void AutoSelectCodec()
@@ -283,7 +283,7 @@ public partial class EncodeTab : UserControl
 
         for (int i = 0; i < EncodeViewModel.Codecs.Length; i++)
         {
-            if (Array.Exists(EncodeViewModel.Codecs[i].Keywords, n => n == sourceCodec))
+            if (Array.Exists(EncodeViewModel.Codecs[i].SourceCodecs, n => n == sourceCodec))
             {
                 cmbCodec.SelectedIndex = i;
                 return;
