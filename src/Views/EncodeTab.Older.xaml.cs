@@ -272,8 +272,8 @@ public partial class EncodeTab : UserControl
     }
 
     /// <summary>
-    /// Selects the codec whose source codecs match the source codec name. Falls back to "hevc", then to
-    /// the first entry.
+    /// Selects the codec whose SourceCodecs list the source codec name. Falls back to "hevc", then
+    /// to the first entry.
     /// </summary>
     private void AutoSelectCodec()
     {
